@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+
+using UnityEngine;
+using SimpleJSON;
+using App.Text;
+
+namespace Core
+{
+    internal static class JsonExtensions
+    {
+        internal static UnityEngine.Vector3 ToVector3(this SimpleJSON.JSONNode jSONNode)
+        {
+            return new UnityEngine.Vector3(jSONNode[StringResources.GetString26()].AsFloat, jSONNode[StringResources.GetString27()].AsFloat, jSONNode[StringResources.GetString28()].AsFloat);
+        }
+ 
+        internal static SimpleJSON.JSONClass ToJsonObject(this UnityEngine.Vector3 vector3)
+        {
+            SimpleJSON.JSONClass jSONClass = new SimpleJSON.JSONClass();
+            jSONClass.Add(StringResources.GetString26(), new SimpleJSON.JSONData(vector3.x));
+            jSONClass.Add(StringResources.GetString27(), new SimpleJSON.JSONData(vector3.y));
+            jSONClass.Add(StringResources.GetString28(), new SimpleJSON.JSONData(vector3.z));
+            return jSONClass;
+        }
+
+        internal static SimpleJSON.JSONArray ToJsonArray(this IList<string> enumerable)
+        {
+            SimpleJSON.JSONArray jSONArray = new SimpleJSON.JSONArray();
+            foreach (string item in enumerable)
+            {
+                jSONArray.Add(new SimpleJSON.JSONData(item));
+            }
+ 
+            return jSONArray;
+        }
+
+        // merge JSONNode
+        internal static bool MergeObjectInto(this SimpleJSON.JSONClass self, SimpleJSON.JSONNode params1)
+        {
+            foreach (string key in self.Keys)
+            {
+                if (!self[key].MergeInto(params1[key]))
+                {
+                    params1[key] = self[key];
+                }
+            }
+
+            return true;
+        }
+
+        internal static bool MergeArrayInto(this SimpleJSON.JSONArray self, SimpleJSON.JSONNode params1)
+        {
+            // Index-based: element i of self overwrites or merges into element i of params1.
+            for (int i = 0; i < self.Count; i++)
+            {
+                if (!self[i].MergeInto(params1[i]))
+                {
+                    params1[i] = self[i];
+                }
+            }
+            
+            return true;
+        }
+
+        /// <summary>
+        /// Returns false for plain values, telling the caller to assign the value itself instead of
+        /// merging.
+        /// </summary>
+        internal static bool MergeInto(this SimpleJSON.JSONNode self, SimpleJSON.JSONNode params1)
+        {
+            if (self.AsObject != null)
+            {
+                return self.AsObject.MergeObjectInto(params1);
+            }
+
+            if (self.AsArray != null)
+            {
+                return self.AsArray.MergeArrayInto(params1);
+            }
+ 
+            return false;
+        }
+    }
+}

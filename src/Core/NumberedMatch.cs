@@ -1,0 +1,120 @@
+using System;
+using System.Text.RegularExpressions;
+using App.Text;
+
+namespace Core
+{
+    /// <summary>
+    /// Splits a numbered description into a name and a number taken from the matcher's number
+    /// group.
+    /// </summary>
+    internal class NumberedMatch
+    {
+        private System.Text.RegularExpressions.Match _match;
+        private string _name;
+
+        protected System.Text.RegularExpressions.Match GetMatch() {
+            return _match;
+        }
+
+        private void SetMatch(System.Text.RegularExpressions.Match aa) {
+            _match = aa;
+        }
+
+        public string GetName() {
+            return _name;
+        }
+
+        protected void SetName(string aa) {
+            _name = aa;
+        }
+
+
+        private bool _isValid = true;
+        internal bool IsValid() {
+            return _isValid;
+        }
+
+        private void SetValid(bool aa) {
+            _isValid = aa;
+        }
+
+        private System.Nullable<int> _iter;
+
+        internal System.Nullable<int> GetValueStart() {
+            return _iter;
+        }
+
+        private void SetValueStart(System.Nullable<int> aa) {
+            _iter = aa;
+        }
+
+        private System.Nullable<int> _suffix;
+
+        internal System.Nullable<int> GetValueEnd() {
+            return _suffix;
+        }
+
+        private void SetValueEnd(System.Nullable<int> aa) {
+            _suffix = aa;
+        }
+
+        internal bool HasSameBounds() {
+            System.Nullable<int> a = this.GetValueStart();
+            System.Nullable<int> b = this.GetValueEnd();
+            // Equal only if both are null or both hold the same number.
+            return a.GetValueOrDefault() == b.GetValueOrDefault() & a.HasValue == b.HasValue;
+        }
+
+        internal string ToStartString() {
+            return this.GetName() + StringResources.GetString53() + (this.GetValueStart().HasValue ? this.GetValueStart().Value.ToString() : StringResources.GetString56());
+        }
+
+        internal string ToEndString() {
+            return this.GetName() + StringResources.GetString53() + (this.GetValueEnd().HasValue ? this.GetValueEnd().Value.ToString() : StringResources.GetString56());
+        }
+
+        protected NumberedMatch(ITextParam id)
+        {
+            // An empty or null description gives an invalid match with no bounds.
+            if (String.IsNullOrEmpty(id.Description()))
+            {
+                this.SetName(id.Description());
+                this.SetValid(false);
+                return;
+            }
+
+            this.SetMatch(id.Matcher().Match(id.Description()));
+            // A description that does not match stays valid, keeps the whole text as name and has
+            // no bounds.
+            if (!this.GetMatch().Success)
+            {
+                this.SetName(id.Description());
+                return;
+            }
+
+            // int.Parse throws if the group text is not a whole number in int range.
+            var iter = int.Parse(this.GetMatch().Groups[StringResources.GetString57()].Value);
+            // The parsed number seeds the index only when none was set; a preset index becomes the
+            // end bound instead, e.g. parsed 3 with index 7 gives start 3, end 7.
+            if (!id.Index().HasValue)
+            {
+                id.SetIndex(new System.Nullable<int>(iter));
+            }
+
+            this.SetName(id.Title());
+            this.SetValueStart(new System.Nullable<int>(iter));
+            this.SetValueEnd(new System.Nullable<int>(id.Index().Value));
+        }
+
+        public override string ToString()
+        {
+            return this.ToEndString();
+        }
+
+        internal static NumberedMatch Create(ITextParam id)
+        {
+            return new NumberedMatch(id);
+        }
+    }
+}
