@@ -283,7 +283,7 @@ internal class ToggleBinder : DynamicUIRegistry<UIDynamicToggle> {
         void SetValueByName(string name, float value);
         void Validate();
         void Flush();
-        void Release();
+        void Apply();
     }
     internal interface ITextParam {
         [System.Runtime.CompilerServices.SpecialName]

@@ -283,8 +283,8 @@ namespace Pose.Sync
         /// </summary>
         internal static PoseController CreateWith(JSONClass json, System.Collections.Generic.IEnumerable<IParamStore> extra)
         {
-            System.Collections.Generic.List<MorphTarget> targetList = IEnumerableExtension.ToList(json[StringResources.GetString171()].AsArray.Childs.Select(MorphTarget.Parse));
-            System.Collections.Generic.List<IParamStore> morphList = IEnumerableExtension.ToList(json[StringResources.GetString172()]
+            System.Collections.Generic.List<MorphTarget> targetList = Enumerable.ToList(json[StringResources.GetString171()].AsArray.Childs.Select(MorphTarget.Parse));
+            System.Collections.Generic.List<IParamStore> morphList = Enumerable.ToList(json[StringResources.GetString172()]
                     .AsArray.Childs.Select(MorphPreset.Parse).Concat(extra));
             PoseController controller = new PoseController(targetList, morphList);
             
@@ -798,7 +798,7 @@ namespace Pose.Sync
             
             // ToList runs the lookups right away, so missing uids are logged on this call and not
             // later; bank entries are created disabled so they never write to the character.
-            return IEnumerableExtension.ToList(this.morphSet.GetWeights()
+            return Enumerable.ToList(this.morphSet.GetWeights()
                 .Select(pair =>
                 {
                     DAZMorph morph = bank.GetMorphByUid(pair.Key);

@@ -5,7 +5,7 @@ namespace Core
     /// <summary>
     /// Reaching a host error handler makes that host dispose all its features.
     /// </summary>
-    internal class FeatureException : Exception
+    internal class FeatureException : ScriptException
     {
         internal FeatureException(string message) : base(message) { }
     }

@@ -22,7 +22,7 @@ namespace Core {
             this.body = body;
             // Morph names get a leading marker only when the body reports a valid model; otherwise
             // the start is empty and names are used bare.
-            var start = body.d().IsValid() ? ModelFactory.fm() + StringResources.GetString5() : string.Empty;
+            var start = body.BuildMatchResult().IsValid() ? ModelFactory.GetDefaultResourcePath() + StringResources.GetString5() : string.Empty;
             prefix = start + StringResources.GetString6();
             suffix = start + StringResources.GetString7();
             // Default weights per control; most are 2, one is 0.5 and one prefixed entry is 1.
@@ -57,7 +57,7 @@ namespace Core {
         internal bool HasMorph(string uid) {
             // Looks the morph up on the body's own atom, not on a caller-supplied one, and logs an
             // error before returning false.
-            if (FindMorph(body.c(), uid) == null) {
+            if (FindMorph(body.FindTargetAtom(), uid) == null) {
                 SuperController.LogError(StringResources.GetString21() + uid + StringResources.GetString22());
                 return false;
             }

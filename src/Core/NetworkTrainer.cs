@@ -86,9 +86,9 @@ namespace Core
             // every time the trainer is built.
             ValueSlot.ResetCount();
 
-            AddSensor(body => body.GetLink().C().x);
-            AddSensor(body => body.GetLink().C().y);
-            AddSensor(body => body.GetLink().C().z);
+            AddSensor(body => body.GetLink().GetOffset().x);
+            AddSensor(body => body.GetLink().GetOffset().y);
+            AddSensor(body => body.GetLink().GetOffset().z);
 
             for (var index = 0; index < model.GetEntries().Count; index++)
             {
@@ -101,18 +101,18 @@ namespace Core
                 // Sensors are only added for features present on the model at construction time.
                 // Every agent body must therefore expose the same entries, or the captured indices
                 // will point at the wrong entry or fall out of range.
-                if (part.c()) { AddSensor(body => body.GetEntries()[partIndex].C()); }
-                if (part.b().B())
+                if (part.IsSecondJointLeaf()) { AddSensor(body => body.GetEntries()[partIndex].GetScore()); }
+                if (part.GetChain().IsSecondChainTerminal())
                 {
-                    AddSensor(body => body.GetEntries()[partIndex].b().C().x);
-                    AddSensor(body => body.GetEntries()[partIndex].b().C().y);
-                    AddSensor(body => body.GetEntries()[partIndex].b().C().z);
+                    AddSensor(body => body.GetEntries()[partIndex].GetChain().GetOffset().x);
+                    AddSensor(body => body.GetEntries()[partIndex].GetChain().GetOffset().y);
+                    AddSensor(body => body.GetEntries()[partIndex].GetChain().GetOffset().z);
                 }
 
-                for (var muscleIndex = 0; muscleIndex < part.B().Count; muscleIndex++)
+                for (var muscleIndex = 0; muscleIndex < part.GetLinks().Count; muscleIndex++)
                 {
                     var currentMuscle = muscleIndex;
-                    if (part.B()[currentMuscle].b()) { AddSensor(body => body.GetEntries()[partIndex].B()[currentMuscle].B()); }
+                    if (part.GetLinks()[currentMuscle].IsAligned()) { AddSensor(body => body.GetEntries()[partIndex].GetLinks()[currentMuscle].GetStrength()); }
                 }
             }
 
@@ -139,11 +139,11 @@ namespace Core
             // allows existing files to be overwritten.
             foreach (var file in FileManagerSecure.GetFiles(StringResources.GetString31(), StringResources.GetString32())) { FileManagerSecure.MoveFile(file, StringResources.GetString33() + FileManagerSecure.GetFileName(file), true); }
 
-            var context = plugin.d();
+            var context = plugin.BuildMatchResult();
             if (context.IsValid())
             {
-                ImportNetworks(ModelFactory.fm());
-                if (!context.a()) { ImportNetworks(context.GetName()); }
+                ImportNetworks(ModelFactory.GetDefaultResourcePath());
+                if (!context.HasGroup()) { ImportNetworks(context.GetName()); }
             }
         }
 
@@ -536,7 +536,7 @@ namespace Core
             // match.
             for (var attempts = 100; attempts > 0 && (int) (body.Height() * 100) != (int) (target * 100); attempts--)
             {
-                ErrorGuard.SafeInvoke(() => body.Group().A(target));
+                ErrorGuard.SafeInvoke(() => body.Group().Adjust(target));
                 yield return new WaitForFixedUpdate();
                 yield return new WaitForFixedUpdate();
                 yield return new WaitForFixedUpdate();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Core {
     /// <summary>
@@ -7,15 +8,15 @@ namespace Core {
     /// </summary>
     internal class PairWalker {
         private readonly ISceneObject first, second;
-        private readonly d link;
-        private readonly IList<BodyPart> entries;
+        private readonly JointChain link;
+        private readonly IList<JointLink> entries;
 
         private float weight;
 
         internal PairWalker(ISceneObject firstBody, ISceneObject secondBody) {
             first = firstBody;
             second = secondBody;
-            link = new d(firstBody.Owner(), secondBody.Owner());
+            link = new JointChain(firstBody.Owner(), secondBody.Owner());
             // Materialised once here, so parts added to the link later do not appear in the
             // entries.
             entries = EnumerateEntries(GetLink()).ToList();
@@ -23,9 +24,9 @@ namespace Core {
 
         internal ISceneObject GetFirstBody() => first;
         internal ISceneObject GetSecondBody() => second;
-        internal d GetLink() => link;
+        internal JointChain GetLink() => link;
 
-        internal IList<BodyPart> GetEntries() => entries;
+        internal IList<JointLink> GetEntries() => entries;
 
         internal float GetWeight() => weight;
         internal void SetWeight(float value) => weight = value;
@@ -34,14 +35,14 @@ namespace Core {
         /// Depth-first pre-order: each part comes before its own children, recursing through nested
         /// parts.
         /// </summary>
-        private static IEnumerable<BodyPart> EnumerateEntries(d source) {
-            foreach (var part in source.b()) {
+        private static IEnumerable<JointLink> EnumerateEntries(JointChain source) {
+            foreach (var part in source.GetSegments()) {
                 yield return part;
-                foreach (var child in EnumerateEntries(part.b()))
+                foreach (var child in EnumerateEntries(part.GetChain()))
                     yield return child;
             }
         }
 
-        internal void Apply() => SetWeight(E.A(this));
+        internal void Apply() => SetWeight(ErrorCalculator.ComputeError(this));
     }
 }

@@ -28,8 +28,8 @@ namespace Limbs
         /// </summary>
         internal override bool Setup(BodyNet bodyNet)
         {
-            var context = bodyNet.d();
-            if (context.IsValid() && !context.a())
+            var context = bodyNet.BuildMatchResult();
+            if (context.IsValid() && !context.HasGroup())
             {
                 SuperController.LogMessage(StringResources.GetString154());
                 SuperController.singleton.StartCoroutine(RunDelayedNotice());

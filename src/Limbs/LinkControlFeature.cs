@@ -104,11 +104,11 @@ namespace Limbs
                 }, 1f, 11f, true, true));
                 bodyNet.RegisterFloat(speed = new JSONStorableFloat(StringResources.GetString188(), 1f, value =>
                 {
-                    controlPose.Group().GetFirstBody().a(value);
+                    controlPose.Group().GetPrimary().SetScale(value);
                 }, 1f, 3f, true, true));
                 bodyNet.RegisterFloat(weight = new JSONStorableFloat(StringResources.GetString189(), 1f, value =>
                 {
-                    controlPose.Group().GetSecondBody().a(value);
+                    controlPose.Group().GetSecondary().SetScale(value);
                 }, 1f, 3f, true, true));
                 bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString197(), () => StartLearning()));
                 bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString198(), () => StopLearning()));
@@ -266,7 +266,7 @@ namespace Limbs
         {
             // The trainer reports progress through this callback into the read-only progress
             // storable.
-            return trainer.A(value => progress.val = value);
+            return trainer.RunEpochsAsync(value => progress.val = value);
         }
 
         private void StopLearning()
@@ -348,9 +348,9 @@ namespace Limbs
         {
             if (initialized && plugin.enabled && drawEnabled.val)
             {
-                using (plugin.D().b())
+                using (plugin.GetSkeletonDrawer().AcquireLock())
                 {
-                    plugin.D().B();
+                    plugin.GetSkeletonDrawer().RenderLines();
                 }
             }
         }
@@ -373,19 +373,19 @@ namespace Limbs
                 lastUpdateTime = Time.realtimeSinceStartup;
                 trainer.ResetSearch();
 
-                using (plugin.D().b())
+                using (plugin.GetSkeletonDrawer().AcquireLock())
                 {
-                    plugin.D().A();
+                    plugin.GetSkeletonDrawer().ClearLines();
                     var first = true;
                     // Bodies are drawn in ascending weight. Only the first one gets the first
                     // flag.
                     foreach (var pair in trainer.GetAgentBodies().OrderBy(walker => walker.GetWeight()))
                     {
-                        plugin.D().A(pair, anchorAtom.mainController.transform, first, false);
+                        plugin.GetSkeletonDrawer().DrawChainAt(pair, anchorAtom.mainController.transform, first, false);
                         first = false;
                     }
 
-                    plugin.D().fr();
+                    plugin.GetSkeletonDrawer().UpdateLineMesh();
                 }
             }
         }
@@ -417,7 +417,7 @@ namespace Limbs
             // disposed last.
             StopLearning();
 
-            plugin.D()?.A();
+            plugin.GetSkeletonDrawer()?.ClearLines();
 
             plugin.Destroy(learningRateSlider);
             plugin.Destroy(drawToggle);

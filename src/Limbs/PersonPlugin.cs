@@ -192,8 +192,8 @@ internal class PersonPlugin : PluginBase {
         // Saves the atom's state before the scale values are written, so pose.Accept can restore
         // it after training.
         PoseController pose = PoseController.CreateWith(current.SaveState(), current.GetMorphsFromBank());
-        current.Group().A().a(firstScale.val);
-        current.Group().a().a(secondScale.val);
+        current.Group().GetPrimary().SetScale(firstScale.val);
+        current.Group().GetSecondary().SetScale(secondScale.val);
 
         var height = current.Height();
 
@@ -232,10 +232,10 @@ internal class PersonPlugin : PluginBase {
 
         trainer = null;
 
-        using (bodyNet.D().b()) {
-            bodyNet.D().A();
-            bodyNet.D().fr();
-            bodyNet.D().B();
+        using (bodyNet.GetSkeletonDrawer().AcquireLock()) {
+            bodyNet.GetSkeletonDrawer().ClearLines();
+            bodyNet.GetSkeletonDrawer().UpdateLineMesh();
+            bodyNet.GetSkeletonDrawer().RenderLines();
         }
 
         // Only enabled scripts with a store id ending in one of two suffixes get the action; each
@@ -295,11 +295,11 @@ internal class PersonPlugin : PluginBase {
         // Copied to a local because RunTraining sets the field to null from its worker task.
         PairWalker walker = pairWalker;
         if (walker != null) {
-            using (bodyNet.D().b()) {
-                bodyNet.D().A();
-                bodyNet.D().A(walker, bodyNet.containingAtom.mainController.transform, true, false);
-                bodyNet.D().fr();
-                bodyNet.D().B();
+            using (bodyNet.GetSkeletonDrawer().AcquireLock()) {
+                bodyNet.GetSkeletonDrawer().ClearLines();
+                bodyNet.GetSkeletonDrawer().DrawChainAt(walker, bodyNet.containingAtom.mainController.transform, true, false);
+                bodyNet.GetSkeletonDrawer().UpdateLineMesh();
+                bodyNet.GetSkeletonDrawer().RenderLines();
             }
         }
     }

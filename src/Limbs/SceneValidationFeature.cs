@@ -17,7 +17,7 @@ namespace Limbs
         /// </summary>
         internal override bool Setup(BodyNet bodyNet)
         {
-            var context = bodyNet.d();
+            var context = bodyNet.BuildMatchResult();
             if (!context.IsValid() || !context.GetName().StartsWith(StringResources.GetString150()))
             {
                 throw new FeatureException(StringResources.GetString151());

@@ -30,7 +30,7 @@ namespace Limbs
 
                 var fieldStub = new JSONStorableString(StringResources.GetString204(), null);
                 bodyNet.RegisterString(fieldStub);
-                fieldStub.val = ModelFactory.fm();
+                fieldStub.val = ModelFactory.GetDefaultResourcePath();
             });
         }
     }

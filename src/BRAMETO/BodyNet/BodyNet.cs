@@ -122,7 +122,7 @@ namespace BRAMETO.BodyNet
         private void InitData()
         {
             var data = NumberedMatch.Create(this);
-            ErrorGuard.CurrentInfo(data);
+            ErrorGuard.CurrentInfo = data;
             // The index is static, so it is shared by every instance. It is only set while it is
             // unset or below 1, so the first valid index is kept.
             if (GetInstanceIndex() == null || GetInstanceIndex() < 1)
@@ -282,7 +282,7 @@ namespace Core
             m_GroupValue = f;
         }
 
-        internal new bool GetName()
+        internal bool HasGroup()
         {
             return m_HasGroup;
         }
@@ -292,14 +292,14 @@ namespace Core
             m_HasGroup = f;
         }
 
-        internal new string IsValid()
+        internal string GetQualifiedName()
         {
-            return GetName() ? base.GetName() + StringResources.GetString61() + GetMatch() : base.GetName();
+            return HasGroup() ? base.GetName() + StringResources.GetString61() + GetMatch() : base.GetName();
         }
 
         internal new string GetValueStart()
         {
-            return GetName() ? StringResources.GetString62() + GetMatch() + StringResources.GetString63() : null;
+            return HasGroup() ? StringResources.GetString62() + GetMatch() + StringResources.GetString63() : null;
         }
 
         private AtomContext(ITextParam controller) : base(controller)
@@ -316,7 +316,7 @@ namespace Core
 
         public override string ToString()
         {
-            if (!GetName()) 
+            if (!HasGroup()) 
                 return base.GetName() + StringResources.GetString65();
             return ToStartString();
         }
@@ -365,14 +365,14 @@ namespace Core
             if (drawGoalpost && node.GetSecondBody() is AtomPoseController)
             {
                 var goalpost = node.GetSecondBody() as AtomPoseController;
-                drawer.PushLine(localRotationPoint * goalpost.A().C() + centerPoint
-                    , localRotationPoint * goalpost.A().E() + centerPoint
+                drawer.PushLine(localRotationPoint * goalpost.Owner().Scale() + centerPoint
+                    , localRotationPoint * goalpost.Owner().Anchor() + centerPoint
                     , Color.magenta);
-                drawer.PushPoint(localRotationPoint * goalpost.A().E() + centerPoint, Color.magenta, 0.0025f);
-                drawer.PushLine(localRotationPoint * goalpost.A().C() + centerPoint
-                    , localRotationPoint * goalpost.A().e() + centerPoint
+                drawer.PushPoint(localRotationPoint * goalpost.Owner().Anchor() + centerPoint, Color.magenta, 0.0025f);
+                drawer.PushLine(localRotationPoint * goalpost.Owner().Scale() + centerPoint
+                    , localRotationPoint * goalpost.Owner().Pivot() + centerPoint
                     , Color.magenta);
-                drawer.PushPoint(localRotationPoint * goalpost.A().e() + centerPoint,
+                drawer.PushPoint(localRotationPoint * goalpost.Owner().Pivot() + centerPoint,
                     Color.magenta, 0.0025f);
             }
 
