@@ -14,6 +14,7 @@ namespace Limbs
         {
             new SceneValidationFeature(),
             new PersonPlugin(),
+            new LinkControlFeature(),
         })
         {
         }
