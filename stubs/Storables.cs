@@ -11,56 +11,61 @@ public class JSONStorableParam
     public string name;
 }
 
-public class JSONStorableBool : JSONStorableParam
+/// <summary>
+/// A param's value: setting a different value calls the param's callback.
+/// </summary>
+public abstract class JSONStorableParam<T> : JSONStorableParam
 {
-    public delegate void SetBoolCallback(bool val);
+    private T value;
 
-    private bool value;
-    public bool defaultVal;
-    public SetBoolCallback setCallbackFunction;
-
-    public JSONStorableBool(string paramName, bool startingValue)
-        : this(paramName, startingValue, (SetBoolCallback)null)
-    {
-    }
-
-    public JSONStorableBool(string paramName, bool startingValue, SetBoolCallback callback)
+    protected JSONStorableParam(string paramName, T startingValue)
     {
         name = paramName;
-        value = defaultVal = startingValue;
-        setCallbackFunction = callback;
+        value = startingValue;
     }
 
-    /// <summary>
-    /// A change calls the callback.
-    /// </summary>
-    public bool val
+    protected virtual T Fit(T next) => next;
+
+    protected abstract void Changed(T next);
+
+    public T val
     {
         get => value;
         set
         {
-            if (this.value == value)
+            var next = Fit(value);
+            if (Equals(this.value, next))
             {
                 return;
             }
 
-            this.value = value;
-            setCallbackFunction?.Invoke(value);
+            this.value = next;
+            Changed(next);
         }
     }
 }
 
-public class JSONStorableFloat : JSONStorableParam
+public class JSONStorableBool : JSONStorableParam<bool>
+{
+    public delegate void SetBoolCallback(bool val);
+
+    private readonly SetBoolCallback callback;
+
+    public JSONStorableBool(string paramName, bool startingValue, SetBoolCallback callback = null) : base(paramName, startingValue)
+    {
+        this.callback = callback;
+    }
+
+    protected override void Changed(bool next) => callback?.Invoke(next);
+}
+
+public class JSONStorableFloat : JSONStorableParam<float>
 {
     public delegate void SetFloatCallback(float val);
 
-    private float value;
-    public float defaultVal;
-    public float min;
-    public float max;
-    public bool constrained;
-    public bool interactable;
-    public SetFloatCallback setCallbackFunction;
+    private readonly SetFloatCallback callback;
+    private readonly float min, max;
+    private readonly bool constrained;
 
     public JSONStorableFloat(string paramName, float startingValue, float minValue, float maxValue, bool constrain = true, bool interactable = true)
         : this(paramName, startingValue, null, minValue, maxValue, constrain, interactable)
@@ -68,114 +73,55 @@ public class JSONStorableFloat : JSONStorableParam
     }
 
     public JSONStorableFloat(string paramName, float startingValue, SetFloatCallback callback, float minValue, float maxValue, bool constrain = true, bool interactable = true)
+        : base(paramName, startingValue)
     {
-        name = paramName;
+        this.callback = callback;
         min = minValue;
         max = maxValue;
         constrained = constrain;
-        this.interactable = interactable;
-        value = defaultVal = startingValue;
-        setCallbackFunction = callback;
     }
 
     /// <summary>
-    /// A constrained value is clamped to min..max; a change calls the callback.
+    /// A constrained value is clamped to min..max.
     /// </summary>
-    public float val
-    {
-        get => value;
-        set
-        {
-            var next = constrained ? Mathf.Clamp(value, min, max) : value;
-            if (this.value == next)
-            {
-                return;
-            }
+    protected override float Fit(float next) => constrained ? Mathf.Clamp(next, min, max) : next;
 
-            this.value = next;
-            setCallbackFunction?.Invoke(next);
-        }
-    }
+    protected override void Changed(float next) => callback?.Invoke(next);
 }
 
-public class JSONStorableString : JSONStorableParam
+public class JSONStorableString : JSONStorableParam<string>
 {
-    public delegate void SetStringCallback(string val);
-
-    private string value;
-    public string defaultVal;
-    public SetStringCallback setCallbackFunction;
-
     /// <summary>
     /// The text of the text field made for this string, once one is made.
     /// </summary>
     public UnityEngine.UI.Text text;
 
-    public JSONStorableString(string paramName, string startingValue)
-        : this(paramName, startingValue, null)
+    public JSONStorableString(string paramName, string startingValue) : base(paramName, startingValue)
     {
     }
 
-    public JSONStorableString(string paramName, string startingValue, SetStringCallback callback)
+    protected override void Changed(string next)
     {
-        name = paramName;
-        value = defaultVal = startingValue;
-        setCallbackFunction = callback;
-    }
-
-    public string val
-    {
-        get => value;
-        set
+        if (text != null)
         {
-            if (this.value == value)
-            {
-                return;
-            }
-
-            this.value = value;
-            if (text != null)
-            {
-                text.text = value;
-            }
-
-            setCallbackFunction?.Invoke(value);
+            text.text = next;
         }
     }
 }
 
-public class JSONStorableStringChooser : JSONStorableParam
+public class JSONStorableStringChooser : JSONStorableParam<string>
 {
     public delegate void SetStringCallback(string val);
 
-    private string value;
-    public List<string> choices;
-    public string displayName;
-    public SetStringCallback setCallbackFunction;
+    private readonly SetStringCallback callback;
 
     public JSONStorableStringChooser(string paramName, List<string> choicesList, string startingValue, string displayName, SetStringCallback callback)
+        : base(paramName, startingValue)
     {
-        name = paramName;
-        choices = choicesList;
-        value = startingValue;
-        this.displayName = displayName;
-        setCallbackFunction = callback;
+        this.callback = callback;
     }
 
-    public string val
-    {
-        get => value;
-        set
-        {
-            if (this.value == value)
-            {
-                return;
-            }
-
-            this.value = value;
-            setCallbackFunction?.Invoke(value);
-        }
-    }
+    protected override void Changed(string next) => callback?.Invoke(next);
 }
 
 public class JSONStorableAction
