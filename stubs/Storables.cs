@@ -188,7 +188,6 @@ public class JSONStorable : MonoBehaviour
     }
 
     public void RegisterString(JSONStorableString param) => strings[param.name] = param;
-    public void DeregisterString(JSONStorableString param) => strings.Remove(param.name);
     public JSONStorableString GetStringJSONParam(string paramName) => strings.TryGetValue(paramName, out var param) ? param : null;
 
     public void RegisterStringChooser(JSONStorableStringChooser param) => choosers[param.name] = param;

@@ -50,8 +50,6 @@ namespace UnityEngine
             return a + (b - a) * t;
         }
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
         /// <summary>
         /// Unsigned angle in degrees; 0 when either vector has no length.
         /// </summary>
@@ -137,12 +135,6 @@ namespace UnityEngine
             var norm = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
             return new Quaternion(-q.x / norm, -q.y / norm, -q.z / norm, q.w / norm);
         }
-
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
-            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-            a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
-            a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
-            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
 
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
@@ -555,14 +547,6 @@ namespace UnityEngine
             for (var frame = 0; frame < count; frame++)
             {
                 RunFrame();
-            }
-        }
-
-        public static int RunningCoroutines(MonoBehaviour owner)
-        {
-            lock (sync)
-            {
-                return coroutines.Count(c => c.Owner == owner && !c.Done);
             }
         }
 
