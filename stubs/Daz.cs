@@ -8,7 +8,6 @@ using UnityEngine.Events;
 
 public enum DAZMorphFormulaTargetType
 {
-    MorphValue,
     BoneCenterX,
     BoneCenterY,
     BoneCenterZ
@@ -60,7 +59,6 @@ public class DAZCharacterSelector : MonoBehaviour
     public enum Gender
     {
         None,
-        Male,
         Female
     }
 

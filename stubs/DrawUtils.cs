@@ -7,56 +7,33 @@ namespace DrawUtils
     /// <summary>One DrawMesh call as seen by a test.</summary>
     public class DrawnMesh
     {
-        public DrawnMesh(int lines, int points, Material material, int layer)
+        public DrawnMesh(int lines)
         {
             Lines = lines;
-            Points = points;
-            Material = material;
-            Layer = layer;
         }
 
         public int Lines { get; private set; }
-        public int Points { get; private set; }
-        public Material Material { get; private set; }
-        public int Layer { get; private set; }
     }
 
     /// <summary>
-    /// Collects lines and points, turns them into a "mesh" (just their counts) and records every
-    /// draw in a static log.
+    /// Counts the pushed lines, turns them into a "mesh" (just their count) and records every
+    /// draw in a static log. Points draw nothing that a caller reads.
     /// </summary>
     public class LineDrawer
     {
         private const int MaxDrawn = 10000;
         private static readonly List<DrawnMesh> drawn = new List<DrawnMesh>();
 
-        private struct Line
-        {
-            public Vector3 From;
-            public Vector3 To;
-            public Color Color;
-        }
-
-        private struct Point
-        {
-            public Vector3 At;
-            public Color Color;
-            public float Size;
-        }
-
         private readonly object sync = new object();
-        private readonly List<Line> lines = new List<Line>();
-        private readonly List<Point> points = new List<Point>();
+        private int lines;
         private int meshLines;
-        private int meshPoints;
 
-        /// <summary>Removes the pushed lines and points; the built mesh stays until UpdateMesh.</summary>
+        /// <summary>Removes the pushed lines; the built mesh stays until UpdateMesh.</summary>
         public void Clear()
         {
             lock (sync)
             {
-                lines.Clear();
-                points.Clear();
+                lines = 0;
             }
         }
 
@@ -64,16 +41,12 @@ namespace DrawUtils
         {
             lock (sync)
             {
-                lines.Add(new Line { From = from, To = to, Color = color });
+                lines++;
             }
         }
 
         public void PushPoint(Vector3 at, Color color, float size)
         {
-            lock (sync)
-            {
-                points.Add(new Point { At = at, Color = color, Size = size });
-            }
         }
 
         /// <summary>Builds the mesh from what has been pushed since Clear.</summary>
@@ -81,8 +54,7 @@ namespace DrawUtils
         {
             lock (sync)
             {
-                meshLines = lines.Count;
-                meshPoints = points.Count;
+                meshLines = lines;
             }
         }
 
@@ -91,7 +63,7 @@ namespace DrawUtils
             DrawnMesh mesh;
             lock (sync)
             {
-                mesh = new DrawnMesh(meshLines, meshPoints, material, layer);
+                mesh = new DrawnMesh(meshLines);
             }
 
             lock (drawn)

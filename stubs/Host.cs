@@ -178,9 +178,7 @@ public class FreeControllerV3 : MonoBehaviour
 {
     public enum SelectLinkState
     {
-        Position,
-        Rotation,
-        PositionAndRotation
+        Position
     }
 
     public Transform control;
@@ -229,11 +227,10 @@ public class MVRScript : JSONStorable
     {
     }
 
-    private T MakeControl<T>(string label, bool rightSide) where T : UIDynamic, new()
+    private T MakeControl<T>(string label) where T : UIDynamic, new()
     {
         var control = new GameObject(label).AddComponent<T>();
         control.label = label;
-        control.rightSide = rightSide;
         controls.Add(control);
         return control;
     }
@@ -248,24 +245,24 @@ public class MVRScript : JSONStorable
 
     public UIDynamicButton CreateButton(string label, bool rightSide = false)
     {
-        var control = MakeControl<UIDynamicButton>(label, rightSide);
+        var control = MakeControl<UIDynamicButton>(label);
         control.button = control.gameObject.AddComponent<Button>();
         return control;
     }
 
-    public UIDynamic CreateSpacer(bool rightSide = false) => MakeControl<UIDynamic>(null, rightSide);
+    public UIDynamic CreateSpacer(bool rightSide = false) => MakeControl<UIDynamic>(null);
 
-    public UIDynamicToggle CreateToggle(JSONStorableBool param, bool rightSide = false) => MakeControl<UIDynamicToggle>(param.name, rightSide);
+    public UIDynamicToggle CreateToggle(JSONStorableBool param, bool rightSide = false) => MakeControl<UIDynamicToggle>(param.name);
 
-    public UIDynamicSlider CreateSlider(JSONStorableFloat param, bool rightSide = false) => MakeControl<UIDynamicSlider>(param.name, rightSide);
+    public UIDynamicSlider CreateSlider(JSONStorableFloat param, bool rightSide = false) => MakeControl<UIDynamicSlider>(param.name);
 
-    public UIDynamicPopup CreatePopup(JSONStorableStringChooser param, bool rightSide = false) => MakeControl<UIDynamicPopup>(param.name, rightSide);
+    public UIDynamicPopup CreatePopup(JSONStorableStringChooser param, bool rightSide = false) => MakeControl<UIDynamicPopup>(param.name);
 
     public UIDynamicPopup CreateFilterablePopup(JSONStorableStringChooser param, bool rightSide = false) => CreatePopup(param, rightSide);
 
     public UIDynamicTextField CreateTextField(JSONStorableString param, bool rightSide = false)
     {
-        var control = MakeControl<UIDynamicTextField>(param.name, rightSide);
+        var control = MakeControl<UIDynamicTextField>(param.name);
         param.text = control.gameObject.AddComponent<Text>();
         param.text.text = param.val;
         return control;
@@ -282,7 +279,6 @@ public class MVRScript : JSONStorable
 public class UIDynamic : MonoBehaviour
 {
     public string label;
-    public bool rightSide;
     public float height;
 }
 

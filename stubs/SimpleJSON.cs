@@ -28,29 +28,9 @@ namespace SimpleJSON
         {
         }
 
-        public virtual void Add(string aKey, JSONNode aItem)
-        {
-        }
-
-        public virtual int Count
-        {
-            get { return 0; }
-        }
-
-        public virtual IEnumerable<JSONNode> Childs
-        {
-            get { return new JSONNode[0]; }
-        }
-
-        public virtual bool HasKey(string aKey)
-        {
-            return false;
-        }
-
         public virtual string Value
         {
             get { return ""; }
-            set { }
         }
 
         public virtual float AsFloat
@@ -60,7 +40,6 @@ namespace SimpleJSON
                 float result;
                 return float.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0f;
             }
-            set { Value = value.ToString("R", CultureInfo.InvariantCulture); }
         }
 
         public virtual int AsInt
@@ -82,7 +61,6 @@ namespace SimpleJSON
 
                 return 0;
             }
-            set { Value = value.ToString(CultureInfo.InvariantCulture); }
         }
 
         public virtual bool AsBool
@@ -98,7 +76,6 @@ namespace SimpleJSON
                 double number;
                 return double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out number) && number != 0;
             }
-            set { Value = value ? "true" : "false"; }
         }
 
         /// <summary>This node as an array, or null when it is another kind.</summary>
@@ -247,25 +224,9 @@ namespace SimpleJSON
             }
         }
 
-        public override void Add(string aKey, JSONNode aItem)
+        public void Add(string aKey, JSONNode aItem)
         {
             this[aKey] = aItem;
-        }
-
-        /// <summary>Adds under a generated key (the first unused of "0", "1", ...).</summary>
-        public override void Add(JSONNode aItem)
-        {
-            int n = keys.Count;
-            while (values.ContainsKey(n.ToString(CultureInfo.InvariantCulture)))
-            {
-                n++;
-            }
-            this[n.ToString(CultureInfo.InvariantCulture)] = aItem;
-        }
-
-        public override int Count
-        {
-            get { return keys.Count; }
         }
 
         /// <summary>A snapshot of the keys in insertion order.</summary>
@@ -274,20 +235,7 @@ namespace SimpleJSON
             get { return new List<string>(keys); }
         }
 
-        public override IEnumerable<JSONNode> Childs
-        {
-            get
-            {
-                List<JSONNode> list = new List<JSONNode>(keys.Count);
-                foreach (string key in keys)
-                {
-                    list.Add(values[key]);
-                }
-                return list;
-            }
-        }
-
-        public override bool HasKey(string aKey)
+        public bool HasKey(string aKey)
         {
             return aKey != null && values.ContainsKey(aKey);
         }
@@ -343,17 +291,12 @@ namespace SimpleJSON
             list.Add(aItem ?? new JSONData(""));
         }
 
-        public override void Add(string aKey, JSONNode aItem)
-        {
-            Add(aItem);
-        }
-
-        public override int Count
+        public int Count
         {
             get { return list.Count; }
         }
 
-        public override IEnumerable<JSONNode> Childs
+        public IEnumerable<JSONNode> Childs
         {
             get { return new List<JSONNode>(list); }
         }
@@ -388,11 +331,6 @@ namespace SimpleJSON
             data = aData.ToString("R", CultureInfo.InvariantCulture);
         }
 
-        public JSONData(double aData)
-        {
-            data = aData.ToString("R", CultureInfo.InvariantCulture);
-        }
-
         public JSONData(int aData)
         {
             data = aData.ToString(CultureInfo.InvariantCulture);
@@ -406,7 +344,6 @@ namespace SimpleJSON
         public override string Value
         {
             get { return data; }
-            set { data = value ?? ""; }
         }
 
         public override void ToString(string aPrefix, StringBuilder sb)
@@ -470,35 +407,9 @@ namespace SimpleJSON
             set { Attach(new JSONArray())[aIndex] = value; }
         }
 
-        public override void Add(JSONNode aItem)
-        {
-            Attach(new JSONArray()).Add(aItem);
-        }
-
-        public override void Add(string aKey, JSONNode aItem)
-        {
-            Attach(new JSONClass()).Add(aKey, aItem);
-        }
-
-        public override int Count
-        {
-            get { return target != null ? target.Count : 0; }
-        }
-
-        public override IEnumerable<JSONNode> Childs
-        {
-            get { return target != null ? target.Childs : new JSONNode[0]; }
-        }
-
-        public override bool HasKey(string aKey)
-        {
-            return target != null && target.HasKey(aKey);
-        }
-
         public override string Value
         {
             get { return target != null ? target.Value : ""; }
-            set { Attach(new JSONData("")).Value = value; }
         }
 
         public override JSONArray AsArray

@@ -178,7 +178,6 @@ namespace UnityThreading
     public class Task<T> : Task
     {
         private readonly Func<T> func;
-        private T result;
 
         protected Task(Func<T> func)
         {
@@ -190,21 +189,11 @@ namespace UnityThreading
             return new Task<T>(func);
         }
 
-        /// <summary>Waits for the task, then gives its result (default when it threw).</summary>
-        public T Result
-        {
-            get
-            {
-                Wait();
-                return result;
-            }
-        }
-
         protected override void Execute()
         {
             if (func != null)
             {
-                result = func();
+                func();
             }
         }
     }
@@ -229,11 +218,6 @@ namespace UnityThreading
                 queue.Enqueue(task);
             }
             return task;
-        }
-
-        public Task Dispatch(Action action)
-        {
-            return Dispatch(Task.Create(action));
         }
 
         /// <summary>Runs, in order, the tasks queued before the call; later ones wait for the next call.</summary>

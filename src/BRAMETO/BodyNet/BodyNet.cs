@@ -305,7 +305,7 @@ namespace Core
         private AtomContext(ITextParam controller) : base(controller)
         {
             // The group is only taken when the base match succeeded. It is appended to the name,
-            // and IsValid and GetValueStart then include it.
+            // and GetQualifiedName and GetValueStart then include it.
             if (base.IsValid() && base.GetMatch().Success)
             {
                 SetGroupValue(base.GetMatch().Groups[StringResources.GetString64()].Value);
