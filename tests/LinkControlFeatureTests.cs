@@ -120,6 +120,12 @@ namespace Tests
 
             bodyNet.CallAction(N(197));
             Assert.True(Wait(() => bodyNet.GetFloatJSONParam(N(100)).val > 0f));
+            // A network picked while learning runs is dropped, as the trainer drops any request then.
+            Answer(130, "before" + N(36));
+            Assert.DoesNotContain(SuperController.Messages, message => message.StartsWith(N(89)));
+            // So are a save and a default load, rather than waiting for learning to end.
+            Assert.True(System.Threading.Tasks.Task.Run(() => { Answer(129, "during" + N(36)); Scene.Click(bodyNet, N(132)); }).Wait(2000));
+            Assert.False(File.Exists("during" + N(36)));
             StopLearningAfter(() => bodyNet.CallAction(N(198)));
             Assert.Equal(0f, bodyNet.GetFloatJSONParam(N(100)).val);
 

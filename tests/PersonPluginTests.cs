@@ -97,10 +97,12 @@ namespace Tests
             top.active = true;
             var before = Weights();
 
-            // No network file: the run stops at the load, logging the not-found message.
+            // No network file: the run stops at the load, logging the not-found message, and
+            // live apply, with no walker left, soon draws nothing in a frame.
+            bodyNet.GetBoolJSONParam(N(183)).val = true;
             bodyNet.CallAction(N(125));
             Assert.True(Engine.RunFramesUntil(() => SuperController.Messages.Contains(N(86) + N(91) + N(87))));
-            Engine.RunFrames(5);
+            Assert.True(Engine.RunFramesUntil(() => { DrawUtils.LineDrawer.ClearDrawn(); Engine.RunFrame(); return DrawUtils.LineDrawer.Drawn.Count == 0; }));
             Assert.Equal(before, Weights());
             Assert.Equal(0, scene.SiblingCalls);
 
@@ -234,12 +236,24 @@ namespace Tests
         }
 
         [Fact]
-        public void DestroyRemovesEveryControl()
+        public void DestroyRemovesEveryControlAndStopsARunningTraining()
         {
             Start();
+            UseNetwork();
+            bodyNet.GetFloatJSONParam(N(187)).val = 10f;
+            Scene.Click(bodyNet, N(125));
+            Assert.True(Engine.RunFramesUntil(() => SuperController.Messages.Contains(N(99))));
             Assert.NotEmpty(bodyNet.Controls);
             plugin.OnDestroy();
             Assert.Empty(bodyNet.Controls);
+
+            // The run ends within the epoch it was in, and its end starts no result run and calls no
+            // sibling.
+            Assert.True(Engine.RunFramesUntil(() => DrawUtils.LineDrawer.Drawn.Count > 0));
+            Engine.RunFrames(10);
+            Assert.InRange(SuperController.Messages.Count(m => m == N(102)), 0, 1);
+            Assert.DoesNotContain(N(104), SuperController.Messages);
+            Assert.Equal(0, scene.SiblingCalls);
         }
     }
 }

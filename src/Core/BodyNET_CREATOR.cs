@@ -671,11 +671,9 @@ namespace Pose.Sync
 
         public override void Apply()
         {
-            // Blocks the calling thread until TryLoad succeeds; any InvalidOperationException
-            // raised while the character panel is still loading causes a full retry, so this never
-            // returns while loading keeps failing.
-            while (!this.TryLoad())
-                ; // パネルがロードされるまで。
+            // Loads once. If the character panel is still loading, TryLoad gives up and the maps
+            // stay as far as they got until a later Apply loads them again.
+            this.TryLoad();
         }
 
         private static BonePosition BuildChain(AtomPoseController controller, string prefix, bool active)

@@ -220,7 +220,11 @@ namespace Core
 
         internal bool LoadDefaultNetwork(bool useUserDefaults) { return ErrorGuard.SafeInvokeResult(() =>
         {
-            lock (syncRoot)
+            // Refused while a training run holds the lock, like the requests RunLocked drops:
+            // waiting for it here on the main thread would stall the run's own main-thread steps.
+            if (!System.Threading.Monitor.TryEnter(syncRoot)) { return false; }
+
+            try
             {
                 // User defaults are tried first. If they exist but fail to load, an error is
                 // logged and the built-in defaults are loaded instead.
@@ -233,6 +237,7 @@ namespace Core
 
                 return LoadNetwork(StringResources.GetString91());
             }
+            finally { System.Threading.Monitor.Exit(syncRoot); }
         }); }
 
         internal void ShowLoadDialog()
@@ -245,7 +250,10 @@ namespace Core
         {
             if (string.IsNullOrEmpty(path)) { return; }
 
-            lock (syncRoot)
+            // Dropped while a training run holds the lock, as in LoadDefaultNetwork.
+            if (!System.Threading.Monitor.TryEnter(syncRoot)) { return; }
+
+            try
             {
                 var weights = new JSONArray();
                 var frozen = new JSONArray();
@@ -260,6 +268,7 @@ namespace Core
                 SuperController.singleton.SaveJSON(state, path.EndsWith(StringResources.GetString36()) ? path : path + StringResources.GetString93());
                 SuperController.LogMessage(StringResources.GetString94());
             }
+            finally { System.Threading.Monitor.Exit(syncRoot); }
         }); }
         internal void SaveDefaultNetwork() { SaveNetworkTo(StringResources.GetString38()); }
 
@@ -635,7 +644,10 @@ namespace Core
                             if (index % 100 == 0)
                             {
                                 dispatcher.ScheduleKeyed(StringResources.GetString98(), model.GetSecondBody().Validate);
-                                dispatcher.ScheduleKeyed(StringResources.GetString100(), () => progress(index / (float) weights.Count));
+                                // Copied so the scheduled update reports this step, not the
+                                // counter as it stands when the update runs.
+                                var fraction = index / (float) weights.Count;
+                                dispatcher.ScheduleKeyed(StringResources.GetString100(), () => progress(fraction));
 
                                 SuperController.LogMessage(string.Format(StringResources.GetString101(), epoch, index, weights.Count, averageFitness));
                             }
@@ -780,6 +792,6 @@ namespace Core
 
         public void Dispose() { ErrorGuard.errorHandlers -= OnError; }
 
-        private void OnNetworkFileSelected(string path) => LoadNetwork(path);
+        private void OnNetworkFileSelected(string path) => RunLocked(() => LoadNetwork(path));
     }
 }

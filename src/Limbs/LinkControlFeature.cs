@@ -151,14 +151,14 @@ namespace Limbs
             // The tuning sliders are created unconditionally because linkEnabled defaults to true.
             CreateTuningSliders();
 
-            bodyNet.AddButton(StringResources.GetString129(), true, trainer.ShowSaveDialog);
-            bodyNet.AddButton(StringResources.GetString130(), true, trainer.ShowLoadDialog);
-            bodyNet.AddButton(StringResources.GetString131(), true, trainer.SaveDefaultNetwork);
-            // The null-conditional keeps this button harmless when the guarded block failed before
-            // the trainer was assigned.
+            // The null-conditionals keep these buttons harmless when the guarded block failed
+            // before the trainer was assigned.
+            bodyNet.AddButton(StringResources.GetString129(), true, () => trainer?.ShowSaveDialog());
+            bodyNet.AddButton(StringResources.GetString130(), true, () => trainer?.ShowLoadDialog());
+            bodyNet.AddButton(StringResources.GetString131(), true, () => trainer?.SaveDefaultNetwork());
             bodyNet.AddButton(StringResources.GetString132(), true, () => trainer?.LoadDefaultNetwork(true));
             bodyNet.AddButton(StringResources.GetString133(), true, () => trainer?.LoadDefaultNetwork(false));
-            bodyNet.AddButton(StringResources.GetString134(), true, trainer.ClearNetworkAsync);
+            bodyNet.AddButton(StringResources.GetString134(), true, () => trainer?.ClearNetworkAsync());
 
             showHelpToggle = plugin.CreateToggle(showHelp, true);
             SuperController.LogMessage(StringResources.GetString135());

@@ -207,6 +207,10 @@ internal class PersonPlugin : PluginBase {
             trainer.BuildNetworks();
 
             if (!LoadNetwork(trainer)) {
+                // Cleared as after a finished run, so UpdateCore stops drawing the walker; the
+                // using block still disposes the trainer.
+                pairWalker = null;
+                trainer = null;
                 return;
             }
 
@@ -220,7 +224,7 @@ internal class PersonPlugin : PluginBase {
             // keeps the trainer alive until the using block disposes it.
             dispatcher.Schedule(() => {
                 pose.Accept(current);
-                if (applyResult.val) {
+                if (applyResult.val && initialized) {
                     trainer.StartTraining(current, height);
                 }
             }).Wait();
@@ -239,8 +243,9 @@ internal class PersonPlugin : PluginBase {
         }
 
         // Only enabled scripts with a store id ending in one of two suffixes get the action; each
-        // call is guarded, so one failure does not stop the rest.
-        if (callScripts.val) {
+        // call is guarded, so one failure does not stop the rest. A run ended by OnDestroy calls
+        // none, nor starts the result run above.
+        if (callScripts.val && initialized) {
             EnumerableExtensions.ForEachItem(
                 bodyNet.containingAtom.GetComponentsInChildren<MVRScript>()
                     .Where(s => s.enabled && !string.IsNullOrEmpty(s.storeId))
@@ -312,6 +317,7 @@ internal class PersonPlugin : PluginBase {
         }
 
         DetachHandlers();
+        trainer?.DeactivateTraining();
 
         initialized = false;
         bodyNet.Destroy(liveApplyToggle);

@@ -240,6 +240,7 @@ namespace BRAMETO.BodyNet
             controller.DisposeFeatures();
             m_SelectedAtom = null;
             DestroyButtons();
+            skeletonDrawer.DestroyMaterial();
             ErrorGuard.errorHandlers -= onBodyNetException;
         }
     }
@@ -294,7 +295,8 @@ namespace Core
 
         internal string GetQualifiedName()
         {
-            return HasGroup() ? base.GetName() + StringResources.GetString61() + GetMatch() : base.GetName();
+            // The constructor has already appended the group to the name.
+            return base.GetName();
         }
 
         internal new string GetValueStart()
@@ -343,6 +345,11 @@ namespace Core
         internal void ClearLines()
         {
             drawer.Clear();
+        }
+
+        internal void DestroyMaterial()
+        {
+            UnityEngine.Object.Destroy(material);
         }
 
         private Color combinedColor(float value)
