@@ -175,8 +175,8 @@ namespace Limbs
         /// </summary>
         private void AddTrainingButtons()
         {
-            plugin.AddButton(StringResources.GetString136(), true, trainer.StartEvolutionAsyncTask);
-            plugin.AddButton(StringResources.GetString137(), true, trainer.ClearTrainingAsync);
+            plugin.AddButton(StringResources.GetString136(), true, () => trainer?.StartEvolutionAsyncTask());
+            plugin.AddButton(StringResources.GetString137(), true, () => trainer?.ClearTrainingAsync());
 
             plugin.AddButton(StringResources.GetString138(), true, SaveSourceState);
             plugin.AddButton(StringResources.GetString139(), true, SaveControlState);
@@ -184,7 +184,7 @@ namespace Limbs
             plugin.AddButton(StringResources.GetString140(), true, TrainOnSourceMorphs);
             plugin.AddButton(StringResources.GetString141(), true, ValidateOnSourceMorphs);
 
-            plugin.AddButton(StringResources.GetString142(), true, trainer.ResetPopulation);
+            plugin.AddButton(StringResources.GetString142(), true, () => trainer?.ResetPopulation());
         }
 
         private void RemoveTrainingButtons()
