@@ -8,7 +8,6 @@ using UnityEngine;
 
 namespace Core
 {
-    #region DataModel
     /// <summary>
     /// A computed value keyed by a fixed index; the value itself lives in a ValueTable, so one slot
     /// can hold different values per table.
@@ -112,7 +111,6 @@ namespace Core
             return keyValues[neuron.Id()];
         }
     }
-    #endregion
 }
 namespace Limbs
 {
@@ -175,7 +173,6 @@ namespace Pose.Sync
 
         public override void Validate()
         {
-            // 無し
         }
 
         public override System.Collections.Generic.IEnumerable<IParamStore> FindControls(string bone)
@@ -203,7 +200,6 @@ namespace Pose.Sync
 
         public override void Apply()
         {
-            // 無し
         }
 
         public override void SetValueByName(string name, float value)
@@ -325,7 +321,6 @@ namespace Pose.Sync
 }
 namespace Pose.Sync
 {
-    #region controlParts
     internal class MorphEntry : MorphedLimb
     {
         private readonly DAZMorph morph;
@@ -456,9 +451,7 @@ namespace Pose.Sync
             this.active = this.morph.active;
         }
     }
-    #endregion
 
-    #region MorphRateBones
     /// <summary>
     /// Derives Pivot and Anchor from named capsule colliders and gives them in the bone's local
     /// frame, shifted by Scale.
@@ -556,9 +549,7 @@ namespace Pose.Sync
             this.controller = controller;
         }
     }
-    #endregion
 
-    #region MorphContlRateBundle
     internal class AtomPoseController : LimbBase
     {
         private readonly Atom atom;
@@ -856,5 +847,4 @@ namespace Pose.Sync
             };
         }
     }
-    #endregion
 }

@@ -57,7 +57,6 @@ namespace Core
     /// </summary>
     internal abstract class DynamicUIRegistry<T0> : System.IDisposable where T0 : UIDynamic
     {
-        #region property
         private readonly IDictionary<string, T0> _items;
             
         private readonly MVRScript _info;
@@ -66,7 +65,6 @@ namespace Core
         protected MVRScript GetHost() {
             return _info;
         }
-        #endregion
     
         protected DynamicUIRegistry(MVRScript info)
         {
