@@ -2,55 +2,6 @@ using System.Collections.Generic;
 
 namespace Core
 {
-    internal partial class ControllerSet : System.IDisposable
-    {
-        internal ButtonBinder PrimaryController() {
-            return _optionHandler;
-        }
-        
-        internal SpacerBinder SecondaryController() {
-            return _debugHandler;
-        }
-        
-        internal PopupBinder TertiaryController() {
-            return _colliderHandler;
-        }
-        
-        internal SliderBinder QuaternaryController() {
-            return _autoHandler;
-        }
-        
-        internal ToggleBinder QuinaryController() {
-            return _jointHandler;
-        }
-        internal ControllerSet(MVRScript info)
-        {
-            _optionHandler = new ButtonBinder(info);
-            _debugHandler = new SpacerBinder(info);
-            _colliderHandler = new PopupBinder(info);
-            _autoHandler = new SliderBinder(info);
-            _jointHandler = new ToggleBinder(info);
-        }
- 
-        /// <summary>
-        /// Removes the controls of all five binders; Dispose calls this, so using the set in a
-        /// using block tears down its UI.
-        /// </summary>
-        internal void ReleaseAll()
-        {
-            PrimaryController().RemoveAll();
-            SecondaryController().RemoveAll();
-            TertiaryController().RemoveAll();
-            QuaternaryController().RemoveAll();
-            QuinaryController().RemoveAll();
-        }
- 
-        public void Dispose()
-        {
-            this.ReleaseAll();
-        }
-    }
-
     /// <summary>
     /// Keeps dynamic UI controls by key; subclasses decide in CanRemove how a control is taken off
     /// the host script.
