@@ -12,31 +12,26 @@ namespace Pose.Sync
         private readonly Atom atom;
         private readonly MorphSet morphSet;
 
-        [System.Runtime.CompilerServices.SpecialName]
         internal System.Collections.Generic.IDictionary<string, DAZBone> GetBones()
         {
             return this.bones;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override Vector3 Offset()
         {
             return this.GetAtom().mainController.transform.position;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override Quaternion Rotation()
         {
             return this.GetAtom().mainController.transform.rotation;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override float Width()
         {
             return base.Width();
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override void SetWidth(float width)
         {
             base.SetWidth(width);
@@ -52,7 +47,6 @@ namespace Pose.Sync
             this.Refresh();
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         internal Atom GetAtom()
         {
             return this.atom;

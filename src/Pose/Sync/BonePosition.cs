@@ -7,7 +7,6 @@ namespace Pose.Sync
     {
         private readonly AtomPoseController controller;
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override Vector3 Position()
         {
             // Uses the bone's imported world position rather than its live transform, unlike

@@ -15,19 +15,16 @@ namespace Pose.Sync
         private readonly AtomPoseController controller;
         private readonly System.Collections.Generic.Dictionary<string, UnityEngine.CapsuleCollider> colliders;
 
-        [System.Runtime.CompilerServices.SpecialName]
         private Vector3 GetBonePosition()
         {
             return this.controller.GetBones()[this.Uid()].transform.position;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         private Quaternion GetBoneRotation()
         {
             return this.controller.GetBones()[this.Uid()].transform.rotation;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         private Vector3 GetPivotPoint()
         {
             UnityEngine.CapsuleCollider collider = this.colliders[StringResources.GetString208()];
@@ -35,7 +32,6 @@ namespace Pose.Sync
             return collider.transform.position + collider.radius * this.controller.GetBones()[this.Uid()].transform.up;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         private Vector3 GetAnchorPoint()
         {
             Vector3 otherRoot = this.GetSpanPoint(this.colliders[StringResources.GetString209()], this.colliders[StringResources.GetString210()]);
@@ -60,7 +56,6 @@ namespace Pose.Sync
                    + second.transform.up.normalized * second.height;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public Vector3 Pivot()
         {
             // The inverse rotation turns the world offset from the bone into bone-local space
@@ -68,7 +63,6 @@ namespace Pose.Sync
             return Quaternion.Inverse(this.GetBoneRotation()) * (this.GetPivotPoint() - this.GetBonePosition()) + this.Scale();
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public Vector3 Anchor()
         {
             return Quaternion.Inverse(this.GetBoneRotation()) * (this.GetAnchorPoint() - this.GetBonePosition()) + this.Scale();

@@ -12,13 +12,11 @@ namespace Pose.Sync
 
         private bool active;
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override float DefaultValue()
         {
             return this.morph.morphValue;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override bool IsVisible()
         {
             // Stays visible while either this entry's own flag or the underlying morph is active,

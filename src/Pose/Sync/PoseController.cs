@@ -9,13 +9,11 @@ namespace Pose.Sync
 {
     internal class PoseController : LimbBase
     {
-        [System.Runtime.CompilerServices.SpecialName]
         public override Quaternion Rotation()
         {
             return Quaternion.identity;
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
         public override Vector3 Offset()
         {
             return Vector3.zero;
