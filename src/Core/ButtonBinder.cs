@@ -9,14 +9,14 @@ internal class ButtonBinder : DynamicUIRegistry<UIDynamicButton>
                                System.Action callback)
     {
         UIDynamicButton ude = GetHost().CreateButton(name, right);
-        ((UnityEngine.Events.UnityEvent)ude.button.onClick).AddListener(() => callback());
+        ude.button.onClick.AddListener(() => callback());
         Register(name, ude);
 
         // With storeParam, the callback is also exposed as a named action on the host, so triggers
         // can fire it without the button; the button's name is the action's name.
         if (storeParam)
         {
-            ((JSONStorable)GetHost()).RegisterAction(
+            GetHost().RegisterAction(
               new JSONStorableAction(name,
                                       new JSONStorableAction.ActionCallback(() => callback())));
         }
@@ -29,10 +29,10 @@ internal class ButtonBinder : DynamicUIRegistry<UIDynamicButton>
     /// </summary>
     protected override bool CanRemove(string key, UIDynamicButton c)
     {
-        var action = ((JSONStorable)GetHost()).GetAction(key);
+        var action = GetHost().GetAction(key);
         // The lookup can return null when the button was created without storeParam, so
         // deregistering happens only when an action is found.
-        if (action != null) ((JSONStorable)GetHost()).DeregisterAction(action);
+        if (action != null) GetHost().DeregisterAction(action);
         GetHost().RemoveButton(c);
         return true;
     }

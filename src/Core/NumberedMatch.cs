@@ -60,10 +60,8 @@ namespace Core
         }
 
         internal bool HasSameBounds() {
-            System.Nullable<int> a = this.GetValueStart();
-            System.Nullable<int> b = this.GetValueEnd();
             // Equal only if both are null or both hold the same number.
-            return a.GetValueOrDefault() == b.GetValueOrDefault() & a.HasValue == b.HasValue;
+            return this.GetValueStart() == this.GetValueEnd();
         }
 
         internal string ToStartString() {
@@ -99,12 +97,12 @@ namespace Core
             // end bound instead, e.g. parsed 3 with index 7 gives start 3, end 7.
             if (!id.Index().HasValue)
             {
-                id.SetIndex(new System.Nullable<int>(iter));
+                id.SetIndex(iter);
             }
 
             this.SetName(id.Title());
-            this.SetValueStart(new System.Nullable<int>(iter));
-            this.SetValueEnd(new System.Nullable<int>(id.Index().Value));
+            this.SetValueStart(iter);
+            this.SetValueEnd(id.Index().Value);
         }
 
         public override string ToString()

@@ -9,15 +9,12 @@ internal class PopupBinder : DynamicUIRegistry<UIDynamicPopup> {
                                bool filterable,
                                bool storeParam,
                                System.Action<string> callback) {
-        UnityEngine.Events.UnityAction<string> e = delegate (string someString) {
-            callback(someString);
-        };
         // The chooser starts at v; the callback runs on every later change, whether it comes from
         // the popup or from loading stored settings.
-        JSONStorableStringChooser k = new JSONStorableStringChooser(name, items, v, param, new JSONStorableStringChooser.SetStringCallback(e));
+        JSONStorableStringChooser k = new JSONStorableStringChooser(name, items, v, param, new JSONStorableStringChooser.SetStringCallback(callback));
         // Only registered choosers are saved with the scene and restored on load; unregistered
         // ones reset to v each time.
-        if (storeParam) ((JSONStorable)GetHost()).RegisterStringChooser(k);
+        if (storeParam) GetHost().RegisterStringChooser(k);
 
         // The popup is built over the same chooser whether it is registered or not, so it always
         // shows the chooser's current value.
@@ -29,8 +26,8 @@ internal class PopupBinder : DynamicUIRegistry<UIDynamicPopup> {
     protected override bool CanRemove(string key, UIDynamicPopup c) {
         // Looked up by key, which is the name given at creation; null means the chooser was never
         // registered, and the popup is still removed.
-        var s = ((JSONStorable)GetHost()).GetStringChooserJSONParam(key);
-        if (s != null) ((JSONStorable)GetHost()).DeregisterStringChooser(s);
+        var s = GetHost().GetStringChooserJSONParam(key);
+        if (s != null) GetHost().DeregisterStringChooser(s);
 
         GetHost().RemovePopup(c);
         return true;

@@ -6,13 +6,9 @@ internal class ToggleBinder : DynamicUIRegistry<UIDynamicToggle> {
                                bool right,
                                bool storeParam,
                                System.Action<bool> callback) {
-        UnityEngine.Events.UnityAction<bool> unityAction = delegate (bool v)
-        {
-            callback(v);
-        };
         // Toggles take no range; def is the value they reset to and the state they start in.
-        JSONStorableBool k = new JSONStorableBool(name, def, new JSONStorableBool.SetBoolCallback(unityAction));
-        if (storeParam) ((JSONStorable)GetHost()).RegisterBool(k);
+        JSONStorableBool k = new JSONStorableBool(name, def, new JSONStorableBool.SetBoolCallback(callback));
+        if (storeParam) GetHost().RegisterBool(k);
         UIDynamicToggle ude = GetHost().CreateToggle(k, right);
         Register(name, ude);
         return ude;
@@ -24,9 +20,9 @@ internal class ToggleBinder : DynamicUIRegistry<UIDynamicToggle> {
                                bool storeParam) => CreateToggleControl(name, def, right, storeParam, _ => { });
 
     protected override bool CanRemove(string key, UIDynamicToggle c) {
-        var s = ((JSONStorable)GetHost()).GetBoolJSONParam(key);
+        var s = GetHost().GetBoolJSONParam(key);
         // Removing a toggle also drops its saved bool, so stored scenes stop restoring it.
-        if (s != null) ((JSONStorable)GetHost()).DeregisterBool(s);
+        if (s != null) GetHost().DeregisterBool(s);
         GetHost().RemoveToggle(c);
         return true;
     }

@@ -94,7 +94,7 @@ internal class PersonPlugin : PluginBase {
             p.RegisterFloat(firstScale = new JSONStorableFloat(StringResources.GetString188(), 1f, 1f, 3f, true));
             p.RegisterFloat(secondScale = new JSONStorableFloat(StringResources.GetString189(), 1f, 1f, 3f, true));
 
-            p.RegisterString(networkPath = new JSONStorableString(StringResources.GetString190(), (string)null));
+            p.RegisterString(networkPath = new JSONStorableString(StringResources.GetString190(), null));
 
             p.RegisterAction(new JSONStorableAction(StringResources.GetString124(), BrowseNetwork));
             p.RegisterAction(new JSONStorableAction(StringResources.GetString125(), () => QueueRun()));
@@ -112,7 +112,7 @@ internal class PersonPlugin : PluginBase {
 
             // Info section UI
             infoHeader = bodyNet.CreateHeader(StringResources.GetString191(), true);
-            infoText = new JSONStorableString(StringResources.GetString191(), (string)null);
+            infoText = new JSONStorableString(StringResources.GetString191(), null);
             infoField = p.CreateTextField(infoText, true);
 
             autoButton = p.AddButton(StringResources.GetString126(), true, SaveScenePreset);
@@ -186,7 +186,7 @@ internal class PersonPlugin : PluginBase {
             SuperController.LogMessage(string.Format(StringResources.GetString121(), targetObject.Width()));
             // Width changes go through the dispatcher and are waited on, so the atom is resized
             // before its state is captured below.
-            dispatcher.Schedule(new Action(() => { current.SetWidth(targetObject.Width()); })).Wait();
+            dispatcher.Schedule(() => current.SetWidth(targetObject.Width())).Wait();
         }
 
         // Saves the atom's state before the scale values are written, so pose.Accept can restore
@@ -261,13 +261,13 @@ internal class PersonPlugin : PluginBase {
         // With no scene GUID there is no per-scene file name, so nothing is saved.
         if (!string.IsNullOrEmpty(sceneGuid)) {
             SuperController.singleton.SaveJSON(
-                (JSONClass)bodyNet.GetJSON(), StringResources.GetString122() + sceneGuid + StringResources.GetString93()
+                bodyNet.GetJSON(), StringResources.GetString122() + sceneGuid + StringResources.GetString93()
             );
         }
     }
 
     private void SaveDefaultPresetCore() {
-        SuperController.singleton.SaveJSON((JSONClass)bodyNet.GetJSON(), StringResources.GetString118());
+        SuperController.singleton.SaveJSON(bodyNet.GetJSON(), StringResources.GetString118());
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ namespace BRAMETO.BodyNet
         {
             // The name must contain '_'. Otherwise IndexOf returns -1 and Substring throws.
             var prefix = name.Substring(0, name.IndexOf('_'));
-            var jsonEntry = ((JSONStorable)manager).GetJSON()[StringResources.GetString59()][prefix]
+            var jsonEntry = manager.GetJSON()[StringResources.GetString59()][prefix]
                 .Value;
             return this.TrimAtSeparator(jsonEntry);
         }

@@ -175,7 +175,7 @@ namespace Pose.Sync
             
             controller.SetLinkC(new BonePosition(controller, StringResources.GetString69()));
             
-            ((IControlNode)controller.Owner()).AttachTo(controller.Root(), true);
+            controller.Owner().AttachTo(controller.Root(), true);
             
             controller.Root().AttachTo(controller.Left(), true);
             
@@ -194,7 +194,7 @@ namespace Pose.Sync
         {
             // Throws KeyNotFoundException for a bone no morph names, unlike PoseController, which
             // raises ArgumentException.
-            return this.boneMorphs[bone].Select(this.GetMorph).Cast<IParamStore>();
+            return this.boneMorphs[bone].Select(this.GetMorph);
         }
 
         public override float ReadValue(string name)

@@ -69,7 +69,7 @@ namespace Pose.Sync
                     throw new System.InvalidOperationException(StringResources.GetString206() + bone + StringResources.GetString207() + label);
 
                 return this.morphs[label];
-            }).Cast<IParamStore>();
+            });
         }
 
         public override float ReadValue(string name)
@@ -178,7 +178,7 @@ namespace Pose.Sync
             
             controller.SetLinkC(new LinkedLimb(controller, StringResources.GetString69()));
             
-            ((IControlNode)controller.Owner()).AttachTo(controller.Root(), true);
+            controller.Owner().AttachTo(controller.Root(), true);
             
             controller.Root().AttachTo(controller.Left(), true);
             
