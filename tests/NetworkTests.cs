@@ -22,7 +22,7 @@ namespace Tests
             var frozen = new Neuron(Neuron.Identity, new ValueWriter());
             var sum = new Neuron(Neuron.Identity, new ValueWriter());
             var overflow = new Neuron(Neuron.Tanh, new ValueWriter());
-            frozen.IsFrozen(true);
+            frozen.SetFrozen(true);
             sum.Connections().Add(ConnectionFactory.Create(input, 2f));
             sum.Connections().Add(ConnectionFactory.Create(source, 3f));
             sum.Connections().Add(ConnectionFactory.Create(frozen, 5f));

@@ -3,7 +3,7 @@ internal class ButtonBinder : DynamicUIRegistry<UIDynamicButton>
 {
     public ButtonBinder(MVRScript mvrScr)
     : base(mvrScr) { }
-    internal UIDynamicButton CreateButton2(string name,
+    internal UIDynamicButton CreateButtonControl(string name,
                                bool right,
                                bool storeParam,
                                System.Action callback)

@@ -4,12 +4,12 @@ namespace Core {
     /// output.
     /// </summary>
     internal static class ConnectionFactory {
-        internal static IFloatSource Create(ValueSlot y, float z) {
-            return new ConnectionFactory.ConstantConnection(y, z);
+        internal static IFloatSource Create(ValueSlot slot, float amount) {
+            return new ConnectionFactory.ConstantConnection(slot, amount);
         }
 
-        internal static IFloatSource Create(Neuron y, float z) {
-            return new ConnectionFactory.NeuronConnection(y, z);
+        internal static IFloatSource Create(Neuron source, float amount) {
+            return new ConnectionFactory.NeuronConnection(source, amount);
         }
 
         private class ConstantConnection : IFloatSource {
@@ -27,16 +27,16 @@ namespace Core {
                 return this.amount;
             }
 
-            public void SetAmount(float y) {
-                this.amount = y;
+            public void SetAmount(float value) {
+                this.amount = value;
             }
 
             public float Limit() {
                 return this.limit;
             }
 
-            public void SetLimit(float y) {
-                this.limit = y;
+            public void SetLimit(float value) {
+                this.limit = value;
             }
 
             private float amount;
@@ -44,13 +44,13 @@ namespace Core {
             /// Limit starts at 1 and is only stored here; sampling and weighting never read it.
             /// </summary>
             private float limit = 1F;
-            internal ConstantConnection(ValueSlot y, float z) {
-                this.slot = y;
-                this.SetAmount(z);
+            internal ConstantConnection(ValueSlot slot, float amount) {
+                this.slot = slot;
+                this.SetAmount(amount);
             }
 
-            public float Sample(ValueTable y) {
-                return y.GetSlot(this.slot);
+            public float Sample(ValueTable table) {
+                return table.GetSlot(this.slot);
             }
         }
 
@@ -68,33 +68,33 @@ namespace Core {
                 return this.amount;
             }
 
-            public void SetAmount(float y) {
-                this.amount = y;
+            public void SetAmount(float value) {
+                this.amount = value;
             }
 
             public float Limit() {
                 return this.limit;
             }
 
-            public void SetLimit(float y) {
-                this.limit = y;
+            public void SetLimit(float value) {
+                this.limit = value;
             }
 
             private float limit = 1F;
-            internal NeuronConnection(Neuron y, float z) {
-                this.source = y;
-                this.SetAmount(z);
+            internal NeuronConnection(Neuron source, float amount) {
+                this.source = source;
+                this.SetAmount(amount);
             }
 
             /// <summary>
             /// A frozen source reads as 0, so the link adds nothing even if summed directly.
             /// </summary>
-            public float Sample(ValueTable y) {
+            public float Sample(ValueTable table) {
                  return 
                 (
                     this.source.IsFrozen() ? 
                     0F : 
-                    y.GetKey(this.source)
+                    table.GetKey(this.source)
                  );
             }
         }

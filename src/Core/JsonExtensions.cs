@@ -34,27 +34,27 @@ namespace Core
         }
 
         // merge JSONNode
-        internal static bool MergeObjectInto(this SimpleJSON.JSONClass self, SimpleJSON.JSONNode params1)
+        internal static bool MergeObjectInto(this SimpleJSON.JSONClass self, SimpleJSON.JSONNode target)
         {
             foreach (string key in self.Keys)
             {
-                if (!self[key].MergeInto(params1[key]))
+                if (!self[key].MergeInto(target[key]))
                 {
-                    params1[key] = self[key];
+                    target[key] = self[key];
                 }
             }
 
             return true;
         }
 
-        internal static bool MergeArrayInto(this SimpleJSON.JSONArray self, SimpleJSON.JSONNode params1)
+        internal static bool MergeArrayInto(this SimpleJSON.JSONArray self, SimpleJSON.JSONNode target)
         {
-            // Index-based: element i of self overwrites or merges into element i of params1.
+            // Index-based: element i of self overwrites or merges into element i of target.
             for (int i = 0; i < self.Count; i++)
             {
-                if (!self[i].MergeInto(params1[i]))
+                if (!self[i].MergeInto(target[i]))
                 {
-                    params1[i] = self[i];
+                    target[i] = self[i];
                 }
             }
             
@@ -65,16 +65,16 @@ namespace Core
         /// Returns false for plain values, telling the caller to assign the value itself instead of
         /// merging.
         /// </summary>
-        internal static bool MergeInto(this SimpleJSON.JSONNode self, SimpleJSON.JSONNode params1)
+        internal static bool MergeInto(this SimpleJSON.JSONNode self, SimpleJSON.JSONNode target)
         {
             if (self.AsObject != null)
             {
-                return self.AsObject.MergeObjectInto(params1);
+                return self.AsObject.MergeObjectInto(target);
             }
 
             if (self.AsArray != null)
             {
-                return self.AsArray.MergeArrayInto(params1);
+                return self.AsArray.MergeArrayInto(target);
             }
  
             return false;

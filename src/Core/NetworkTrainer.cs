@@ -192,7 +192,7 @@ namespace Core
             if (state.HasKey(StringResources.GetString85()))
                 using (var frozen = state[StringResources.GetString85()].AsArray.Childs.Cast<JSONData>().Select(node => node.AsBool).GetEnumerator())
                     foreach (var neuron in InnerNeurons().TakeWhile(candidate => frozen.MoveNext()))
-                        neuron.IsFrozen(frozen.Current);
+                        neuron.SetFrozen(frozen.Current);
 
             return true;
         }); }
@@ -388,7 +388,7 @@ namespace Core
                     break;
 
                 default:
-                    TaskExtension.WaitAll(agents.Select(agent => ThreadDispatch.Dispatch2(() => action(agent))));
+                    TaskExtension.WaitAll(agents.Select(agent => ThreadDispatch.Dispatch(() => action(agent))));
                     break;
             }
         }
@@ -734,7 +734,7 @@ namespace Core
                 {
                     SuperController.LogMessage(string.Format(StringResources.GetString42(), influence));
 
-                    neuron.IsFrozen(true);
+                    neuron.SetFrozen(true);
                     pruned++;
 
                     continue;
@@ -748,7 +748,7 @@ namespace Core
 
             SuperController.LogMessage(string.Format(StringResources.GetString45(), pruned, InnerNeurons().Count(neuron => neuron.IsFrozen()), AllNeurons().Count()));
         }
-        private void UnfreezeNeurons() { foreach (var neuron in InnerNeurons()) { neuron.IsFrozen(false); } }
+        private void UnfreezeNeurons() { foreach (var neuron in InnerNeurons()) { neuron.SetFrozen(false); } }
         private void StartEvolution()
         {
             SuperController.LogMessage(string.Format(StringResources.GetString40(), epochCount));
@@ -779,16 +779,16 @@ namespace Core
         private void ClearNetworkLocked() => RunLocked(ClearNetwork);
         internal void DeactivateTraining() => SetActive(false);
 
-        internal Task StartEvolutionAsync() { return ThreadDispatch.Dispatch2(StartEvolutionAsyncTask); }
-        internal Task ClearTrainingTask() { return ThreadDispatch.Dispatch2(ClearTrainingAsync); }
-        internal Task RunLearningAsync() { return ThreadDispatch.Dispatch2(RunLearning); }
+        internal Task StartEvolutionAsync() { return ThreadDispatch.Dispatch(StartEvolutionAsyncTask); }
+        internal Task ClearTrainingTask() { return ThreadDispatch.Dispatch(ClearTrainingAsync); }
+        internal Task RunLearningAsync() { return ThreadDispatch.Dispatch(RunLearning); }
         /// <summary>
         /// An epoch count of -1 means training runs until it is deactivated.
         /// </summary>
         internal Task RunEpochsAsync(Action<float> progress) { return RunEpochsAsync(-1, progress); }
-        internal Task RunEpochsAsync(int epochs, Action<float> progress) { return ThreadDispatch.Dispatch2(() => RunEpochs(epochs, progress)); }
+        internal Task RunEpochsAsync(int epochs, Action<float> progress) { return ThreadDispatch.Dispatch(() => RunEpochs(epochs, progress)); }
         internal Task RunEpochsAsync(int epochs) { return RunEpochsAsync(epochs, value => { }); }
-        internal Task BackgroundTasks() { return ThreadDispatch.Dispatch2(QueueTraining); }
+        internal Task BackgroundTasks() { return ThreadDispatch.Dispatch(QueueTraining); }
 
         public void Dispose() { ErrorGuard.errorHandlers -= OnError; }
 

@@ -21,8 +21,8 @@ namespace Core {
             return this.id;
         }
 
-        private void SetId(int y) {
-            this.id = y;
+        private void SetId(int value) {
+            this.id = value;
         }
 
         internal IList<IFloatSource> Connections() {
@@ -37,33 +37,33 @@ namespace Core {
             return this.frozen;
         }
 
-        internal void IsFrozen(bool y) {
-            this.frozen = y;
+        internal void SetFrozen(bool value) {
+            this.frozen = value;
         }
 
-        internal Neuron(Func<float, float> y, IChangeHandler z) {
-            this.activation = y;
-            this.observer = z;
+        internal Neuron(Func<float, float> activation, IChangeHandler observer) {
+            this.activation = activation;
+            this.observer = observer;
             this.SetId(Neuron.idCounter++);
         }
 
-        internal static float Identity(float y) {
-            return y;
+        internal static float Identity(float value) {
+            return value;
         }
 
-        internal static float Sigmoid(float y) {
-            return 1F / (1F + Mathf.Exp(-y));
+        internal static float Sigmoid(float value) {
+            return 1F / (1F + Mathf.Exp(-value));
         }
 
         /// <summary>
         /// Computed from exponentials, so inputs beyond about 88 overflow to infinity and give NaN,
         /// which Propagate then rejects.
         /// </summary>
-        internal static float Tanh(float y) {
+        internal static float Tanh(float value) {
             return 
             (
-            (Mathf.Exp(y) - Mathf.Exp(-y)) / 
-            (Mathf.Exp(y) + Mathf.Exp(-y))
+            (Mathf.Exp(value) - Mathf.Exp(-value)) / 
+            (Mathf.Exp(value) + Mathf.Exp(-value))
             );
         }
 
@@ -79,24 +79,24 @@ namespace Core {
         /// Sums sample times weight over links not reporting IsEnabled; with no such links the sum
         /// is 0, giving 0 for identity and tanh and 0.5 for sigmoid.
         /// </summary>
-        internal bool Propagate(ValueTable y) {
-            float aa = (
+        internal bool Propagate(ValueTable table) {
+            float output = (
                 this.activation(
                     this.Connections().Where(
-                        _ => !_.IsEnabled()
+                        connection => !connection.IsEnabled()
                     ).Sum(
-                        _ => _.Sample(y) * _.Amount()
+                        connection => connection.Sample(table) * connection.Amount()
                     )
                 )
             );
 
             // A NaN result is dropped: the handler is not called and false tells the caller
             // nothing was passed on.
-            if (float.IsNaN(aa)) {
+            if (float.IsNaN(output)) {
                 return false;
             }
 
-            this.Observer().Apply(y, this, aa);
+            this.Observer().Apply(table, this, output);
             return true;
         }
     }

@@ -8,7 +8,7 @@ namespace Core
     /// </summary>
     internal static class ThreadDispatch
     {
-        internal static Task Dispatch2(Action action)
+        internal static Task Dispatch(Action action)
         {
             return UnityThreadHelper.TaskDistributor.Dispatch(action);
         }

@@ -13,7 +13,7 @@ namespace Core
         /// <summary>
         /// Minimum seconds of real time between predicate checks; zero checks on every frame.
         /// </summary>
-        private readonly float          _interval1;
+        private readonly float          _interval;
         private readonly Func<bool>     _predicate;
         /// <summary>
         /// Uses real time, so timeout and interval ignore Time.timeScale and keep running while the
@@ -36,7 +36,7 @@ namespace Core
 
                 // Between checks the coroutine keeps waiting without calling the predicate; _last
                 // starts at zero, so the first check normally runs at once.
-                if (Time.realtimeSinceStartup - this._last > _interval1)
+                if (Time.realtimeSinceStartup - this._last > _interval)
                 {
                     this._last = Time.realtimeSinceStartup;
                     return !this._predicate.Invoke();
@@ -62,7 +62,7 @@ namespace Core
         public WaitForCondition(Func<bool> pred, float interval)
         {
             _predicate = pred;
-            _interval1 = interval;
+            _interval = interval;
         }
     }
 }

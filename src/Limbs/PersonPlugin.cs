@@ -524,7 +524,7 @@ internal class PersonPlugin : PluginBase {
     /// Runs training off the calling thread; UI buttons and actions discard the returned task.
     /// </summary>
     private Task QueueRun() {
-        return ThreadDispatch.Dispatch2(RunTrainingSafe);
+        return ThreadDispatch.Dispatch(RunTrainingSafe);
     }
 
     private void SaveScenePreset() {
