@@ -19,7 +19,7 @@ namespace Core {
             /// Returns false so this link is never skipped by Neuron.Propagate, which drops links
             /// reporting true.
             /// </summary>
-            public bool IsEnabled() {
+            public bool IsSkipped() {
                 return false;
             }
 
@@ -58,7 +58,7 @@ namespace Core {
             private readonly Neuron source;
             private float amount;
 
-            public bool IsEnabled() {
+            public bool IsSkipped() {
                 // True while the source neuron is frozen, which makes Propagate leave this link
                 // out of the sum.
                 return this.source.IsFrozen();

@@ -10,10 +10,10 @@ internal interface IControlNode {
     bool IsLocked();
     void SetLocked(bool value);
     /// <summary>
-    /// When propagate is true, attaching may also carry over to this node's children; pass false to
-    /// move only this node.
+    /// Links child below this node. The flag is kept on the link; only enabled links add a length
+    /// term to the error.
     /// </summary>
-    void AttachTo(IControlNode parent, bool propagate = true);
+    void AttachTo(IControlNode child, bool enabled = true);
     void Reset();
 }
 }

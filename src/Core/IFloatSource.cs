@@ -1,6 +1,6 @@
 namespace Core {
     internal interface IFloatSource {
-        bool IsEnabled();
+        bool IsSkipped();
         float Amount();
         void SetAmount(float value);
         float Limit();

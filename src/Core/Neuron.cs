@@ -76,14 +76,14 @@ namespace Core {
         }
 
         /// <summary>
-        /// Sums sample times weight over links not reporting IsEnabled; with no such links the sum
+        /// Sums sample times weight over links not reporting IsSkipped; with no such links the sum
         /// is 0, giving 0 for identity and tanh and 0.5 for sigmoid.
         /// </summary>
         internal bool Propagate(ValueTable table) {
             float output = (
                 this.activation(
                     this.Connections().Where(
-                        connection => !connection.IsEnabled()
+                        connection => !connection.IsSkipped()
                     ).Sum(
                         connection => connection.Sample(table) * connection.Amount()
                     )

@@ -5,10 +5,10 @@ internal class SpacerBinder : DynamicUIRegistry<UIDynamic> {
     public SpacerBinder(MVRScript mvrScr) : base(mvrScr) { }
 
     /// <summary>
-    /// Despite its name, this builds a bold text header on a spacer and registers it under its
-    /// text, so a second header with the same text uses the same key.
+    /// Builds a bold text header on a spacer and registers it under its text, so a second header
+    /// with the same text uses the same key.
     /// </summary>
-    internal UIDynamic CanRemove(string text, bool right = false) {
+    internal UIDynamic CreateHeader(string text, bool right = false) {
         var c = GetHost().CreateSpacer(right);
         // A 40-unit spacer leaves room for the 28-point bold line below; lowering the height
         // without the font size would clip the text.

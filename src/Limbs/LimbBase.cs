@@ -53,19 +53,19 @@ namespace Limbs {
         protected void SetOwner(IExtendedControlNode node) => owner = node;
 
         public IControlNode Root() => root;
-        protected void SetLinkA(IControlNode node) => root = node;
+        protected void SetRoot(IControlNode node) => root = node;
 
         public IControlNode Left() => left;
-        protected void SetLinkB(IControlNode node) => left = node;
+        protected void SetLeft(IControlNode node) => left = node;
 
         public IControlNode Right() => right;
-        protected void SetLinkC(IControlNode node) => right = node;
+        protected void SetRight(IControlNode node) => right = node;
 
         public IControlNode Top() => top;
-        protected void SetLinkD(IControlNode node) => top = node;
+        protected void SetTop(IControlNode node) => top = node;
 
         public IControlNode Bottom() => bottom;
-        protected void SetLinkE(IControlNode node) => bottom = node;
+        protected void SetBottom(IControlNode node) => bottom = node;
 
         public virtual float Width() => width;
 
@@ -85,7 +85,7 @@ namespace Limbs {
         public IList<PairLink> Items() => items;
 
         public MorphAdjuster Group() => group;
-        protected void SetDriver(MorphAdjuster adjuster) => group = adjuster;
+        protected void SetGroup(MorphAdjuster adjuster) => group = adjuster;
 
         /// <summary>
         /// Resets the owner before the far end of each link so linked nodes use the owner's updated

@@ -21,8 +21,8 @@ namespace Limbs {
         /// Registers the same link in both this node's children and the parent's items, so the
         /// parent can refresh the other end later.
         /// </summary>
-        public void AttachTo(IControlNode node, bool enabled = true) {
-            var link = new PairLink(this, node);
+        public void AttachTo(IControlNode child, bool enabled = true) {
+            var link = new PairLink(this, child);
             link.SetEnabled(enabled);
             Children().Add(link);
             Parent().Items().Add(link);

@@ -65,7 +65,7 @@ namespace Pose.Sync
         {
             this.atom = atom;
             this.morphSet = morphSet;
-            this.SetDriver(new MorphAdjuster(this, atom, morphSet));
+            this.SetGroup(new MorphAdjuster(this, atom, morphSet));
 
             // The base setter is used so construction does not write back to the atom or Refresh
             // before the links exist.
@@ -169,11 +169,11 @@ namespace Pose.Sync
             
             controller.SetOwner(new CapsuleFollower(controller, StringResources.GetString66()));
             
-            controller.SetLinkA(new BonePosition(controller, StringResources.GetString67()));
+            controller.SetRoot(new BonePosition(controller, StringResources.GetString67()));
             
-            controller.SetLinkB(new BonePosition(controller, StringResources.GetString68()));
+            controller.SetLeft(new BonePosition(controller, StringResources.GetString68()));
             
-            controller.SetLinkC(new BonePosition(controller, StringResources.GetString69()));
+            controller.SetRight(new BonePosition(controller, StringResources.GetString69()));
             
             controller.Owner().AttachTo(controller.Root(), true);
             
@@ -181,9 +181,9 @@ namespace Pose.Sync
             
             controller.Left().AttachTo(controller.Right(), true);
 
-            controller.SetLinkD(BuildChain(controller, StringResources.GetString174(), false));
+            controller.SetTop(BuildChain(controller, StringResources.GetString174(), false));
             
-            controller.SetLinkE(BuildChain(controller, StringResources.GetString175(), true));
+            controller.SetBottom(BuildChain(controller, StringResources.GetString175(), true));
             
             controller.Refresh();
             

@@ -26,7 +26,7 @@ namespace Pose.Sync
 
         private PoseController(System.Collections.Generic.IList<MorphTarget> targetList, System.Collections.Generic.IList<IParamStore> morphList)
         {
-            this.SetDriver(new MorphAdjuster(this));
+            this.SetGroup(new MorphAdjuster(this));
             
             foreach (MorphTarget target in targetList)
                 this.targets.Add(target.GetName(), target);
@@ -172,11 +172,11 @@ namespace Pose.Sync
             
             controller.SetOwner(new FixedLimb(controller, StringResources.GetString66()));
             
-            controller.SetLinkA(new LinkedLimb(controller, StringResources.GetString67()));
+            controller.SetRoot(new LinkedLimb(controller, StringResources.GetString67()));
             
-            controller.SetLinkB(new LinkedLimb(controller, StringResources.GetString68()));
+            controller.SetLeft(new LinkedLimb(controller, StringResources.GetString68()));
             
-            controller.SetLinkC(new LinkedLimb(controller, StringResources.GetString69()));
+            controller.SetRight(new LinkedLimb(controller, StringResources.GetString69()));
             
             controller.Owner().AttachTo(controller.Root(), true);
             
@@ -184,9 +184,9 @@ namespace Pose.Sync
             
             controller.Left().AttachTo(controller.Right(), true);
 
-            controller.SetLinkD(BuildChain(controller, StringResources.GetString174(), false));
+            controller.SetTop(BuildChain(controller, StringResources.GetString174(), false));
             
-            controller.SetLinkE(BuildChain(controller, StringResources.GetString175(), true));
+            controller.SetBottom(BuildChain(controller, StringResources.GetString175(), true));
             
             // Refresh runs last so it sees the whole linked structure.
             controller.Refresh();
