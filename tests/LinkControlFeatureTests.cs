@@ -161,7 +161,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DefaultNetworkButtonsAndBackgroundTasksDoWhatTheTrainerDoes()
+        public void DefaultNetworkButtonsAndRetrainDoWhatTheTrainerDoes()
         {
             var network = Save("network");
             Scene.Click(bodyNet, N(131));
@@ -180,7 +180,7 @@ namespace Tests
                 Assert.Equal(epochs, Save("epochs")[N(83)].AsInt);
             }
 
-            // Background tasks reload the pair's bodies, so a morph added since shows in the source state.
+            // Retraining reloads the pair's bodies, so a morph added since shows in the source state.
             MorphSet.GetMorphBank(source).morphs.Add(new DAZMorph
             {
                 uid = N(6) + N(7), active = true, morphValue = 1f, hasBoneModificationFormulas = true,
@@ -197,7 +197,7 @@ namespace Tests
         }
 
         [Fact]
-        public void HelpAddsTrainingButtonsAndEvolutionFreezesWhatClearTrainingFrees()
+        public void HelpAddsTrainingButtonsAndPruningFreezesWhatUnfreezingFrees()
         {
             Flag(196, true);
             Assert.All(Enumerable.Range(136, 7), name => Assert.NotNull(Scene.Control<UIDynamicButton>(bodyNet, N(name))));

@@ -74,12 +74,12 @@ namespace Tests
 
             trainer.StartTraining(current, current.Height());
             Assert.True(trainer.IsLocked());
-            trainer.ClearNetworkAsync();
+            trainer.ClearNetwork();
             Assert.True(Engine.RunFramesUntil(() => !trainer.IsLocked()));
             trainer.SaveNetworkTo(path);
             Assert.Equal(network, File.ReadAllText(path));
 
-            trainer.ClearNetworkAsync();
+            trainer.ClearNetwork();
             trainer.SaveNetworkTo(path);
             Assert.NotEqual(network, File.ReadAllText(path));
             trainer.Dispose();

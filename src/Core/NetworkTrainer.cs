@@ -694,7 +694,7 @@ namespace Core
             agents.Clear();
             agents.Add(new ValueTable(model));
         });
-        internal void QueueTraining() => ErrorGuard.SafeInvoke(RetrainLocked);
+        internal void Retrain() => ErrorGuard.SafeInvoke(RetrainLocked);
         private void RetrainLocked() => RunLocked(ResetWeights);
 
         private void ResetWeights()
@@ -709,14 +709,14 @@ namespace Core
         }
 
         internal void ResetSearch() => RunLocked(ResetAgentBodies);
-        internal void StartEvolutionAsyncTask() => ErrorGuard.SafeInvoke(StartEvolution);
+        internal void PruneNetwork() => ErrorGuard.SafeInvoke(Prune);
         private void ResetAgentBodies()
         {
             ResetModel();
             ForEachAgent(agent => agent.GetOwner().Apply());
         }
-        internal void ClearTrainingAsync() => ErrorGuard.SafeInvoke(UnfreezeLocked);
-        internal void ClearNetworkAsync() => ErrorGuard.SafeInvoke(ClearNetworkLocked);
+        internal void UnfreezeNetwork() => ErrorGuard.SafeInvoke(UnfreezeLocked);
+        internal void ClearNetwork() => ErrorGuard.SafeInvoke(ClearNetworkLocked);
         private void PruneNeurons()
         {
             ApplyAllActuators();
@@ -749,7 +749,7 @@ namespace Core
             SuperController.LogMessage(string.Format(StringResources.GetString45(), pruned, InnerNeurons().Count(neuron => neuron.IsFrozen()), AllNeurons().Count()));
         }
         private void UnfreezeNeurons() { foreach (var neuron in InnerNeurons()) { neuron.SetFrozen(false); } }
-        private void StartEvolution()
+        private void Prune()
         {
             SuperController.LogMessage(string.Format(StringResources.GetString40(), epochCount));
             if (epochCount < MinimumEpochs) { SuperController.LogMessage(string.Format(StringResources.GetString41(), MinimumEpochs)); }
@@ -761,7 +761,7 @@ namespace Core
         /// Sensors, actuators and agents are kept. Only the layers are rebuilt, with fresh random
         /// weights, and the epoch count resets.
         /// </summary>
-        private void ClearNetwork()
+        private void RebuildLayers()
         {
             SuperController.LogMessage(StringResources.GetString46());
 
@@ -776,11 +776,11 @@ namespace Core
             SuperController.LogMessage(StringResources.GetString47());
         }
 
-        private void ClearNetworkLocked() => RunLocked(ClearNetwork);
+        private void ClearNetworkLocked() => RunLocked(RebuildLayers);
         internal void DeactivateTraining() => SetActive(false);
 
-        internal Task StartEvolutionAsync() { return ThreadDispatch.Dispatch(StartEvolutionAsyncTask); }
-        internal Task ClearTrainingTask() { return ThreadDispatch.Dispatch(ClearTrainingAsync); }
+        internal Task PruneNetworkAsync() { return ThreadDispatch.Dispatch(PruneNetwork); }
+        internal Task UnfreezeNetworkAsync() { return ThreadDispatch.Dispatch(UnfreezeNetwork); }
         internal Task RunLearningAsync() { return ThreadDispatch.Dispatch(RunLearning); }
         /// <summary>
         /// An epoch count of -1 means training runs until it is deactivated.
@@ -788,7 +788,7 @@ namespace Core
         internal Task RunEpochsAsync(Action<float> progress) { return RunEpochsAsync(-1, progress); }
         internal Task RunEpochsAsync(int epochs, Action<float> progress) { return ThreadDispatch.Dispatch(() => RunEpochs(epochs, progress)); }
         internal Task RunEpochsAsync(int epochs) { return RunEpochsAsync(epochs, value => { }); }
-        internal Task BackgroundTasks() { return ThreadDispatch.Dispatch(QueueTraining); }
+        internal Task RetrainAsync() { return ThreadDispatch.Dispatch(Retrain); }
 
         public void Dispose() { ErrorGuard.errorHandlers -= OnError; }
 

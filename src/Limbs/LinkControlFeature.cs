@@ -119,8 +119,8 @@ namespace Limbs
                 bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString131(), () => trainer.SaveDefaultNetwork()));
                 bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString132(), () => trainer.LoadDefaultNetwork(true)));
                 bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString199(), () => trainer.LoadDefaultNetwork(false)));
-                bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString200(), () => trainer.ClearNetworkAsync()));
-                bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString201(), () => trainer.BackgroundTasks()));
+                bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString200(), () => trainer.ClearNetwork()));
+                bodyNet.RegisterAction(new JSONStorableAction(StringResources.GetString201(), () => trainer.RetrainAsync()));
 
                 // The trainer depends on both pose controllers and the pair walker, so these must
                 // be built in this order.
@@ -136,7 +136,7 @@ namespace Limbs
                 // known state.
                 if (!trainer.LoadDefaultNetwork(true))
                 {
-                    trainer.ClearNetworkAsync();
+                    trainer.ClearNetwork();
                 }
             });
 
@@ -158,7 +158,7 @@ namespace Limbs
             bodyNet.AddButton(StringResources.GetString131(), true, () => trainer?.SaveDefaultNetwork());
             bodyNet.AddButton(StringResources.GetString132(), true, () => trainer?.LoadDefaultNetwork(true));
             bodyNet.AddButton(StringResources.GetString133(), true, () => trainer?.LoadDefaultNetwork(false));
-            bodyNet.AddButton(StringResources.GetString134(), true, () => trainer?.ClearNetworkAsync());
+            bodyNet.AddButton(StringResources.GetString134(), true, () => trainer?.ClearNetwork());
 
             showHelpToggle = plugin.CreateToggle(showHelp, true);
             SuperController.LogMessage(StringResources.GetString135());
@@ -175,8 +175,8 @@ namespace Limbs
         /// </summary>
         private void AddTrainingButtons()
         {
-            plugin.AddButton(StringResources.GetString136(), true, () => trainer?.StartEvolutionAsyncTask());
-            plugin.AddButton(StringResources.GetString137(), true, () => trainer?.ClearTrainingAsync());
+            plugin.AddButton(StringResources.GetString136(), true, () => trainer?.PruneNetwork());
+            plugin.AddButton(StringResources.GetString137(), true, () => trainer?.UnfreezeNetwork());
 
             plugin.AddButton(StringResources.GetString138(), true, SaveSourceState);
             plugin.AddButton(StringResources.GetString139(), true, SaveControlState);
