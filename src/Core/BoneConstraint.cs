@@ -4,7 +4,7 @@ namespace Core
     {
         private readonly BonePair source;
         private readonly BonePair target;
-        private float m_AngularPull;
+        private float m_Strength;
 
         internal BoneConstraint(BonePair a
             , BonePair b)
@@ -25,15 +25,15 @@ namespace Core
 
         internal float GetStrength()
         {
-            return m_AngularPull;
+            return m_Strength;
         }
 
         internal void SetStrength(float f)
         {
-            m_AngularPull = f;
+            m_Strength = f;
         }
 
-        internal bool IsAligned()
+        internal bool IsAngleScored()
         {
             // Reads IsLocked on the second bone's first joint.
             return GetSecondBone().GetFirstJoint().GetSecond().IsLocked();

@@ -16,7 +16,7 @@ namespace Core
             path.SetOffset(PositionDelta.CalculatePositionDelta(path.GetFirstChain(), path.GetSecondChain()));
             // Adds (1 + |offset|)^2 - 1, which is zero when the two positions match and grows
             // faster than linearly. An offset magnitude of 0.5 adds 1.25.
-            if (path.IsSecondChainTerminal())
+            if (path.IsPositionScored())
             {
                 pull += Mathf.Pow(1f + path.GetOffset().magnitude, 2f)
                         - 1f;
@@ -24,9 +24,9 @@ namespace Core
             foreach (var branch in path.GetSegments())
             {
                 branch.SetScore(LengthDelta.CalculateLengthDelta(branch.GetFirstJoint(), branch.GetSecondJoint()));
-                // Only constraints whose IsAligned is true get a fresh strength and add to the
+                // Only constraints whose IsAngleScored is true get a fresh strength and add to the
                 // error. The others keep whatever strength they last had.
-                foreach (var segment in branch.GetLinks().Where(p => p.IsAligned()))
+                foreach (var segment in branch.GetLinks().Where(p => p.IsAngleScored()))
                 {
                     segment.SetStrength(AngleDelta.CalculateAngleDelta(segment.GetFirstBone(), segment.GetSecondBone()));
                     // The strength is a fifth of the angle change, so doubling and squaring it
@@ -34,7 +34,7 @@ namespace Core
                     pull += Mathf.Pow(segment.GetStrength() * 2f, 2f);
                 }
 
-                if (branch.IsSecondJointLeaf())
+                if (branch.IsLengthScored())
                 {
                     // Same shape as the position term. A length score of 0.2, meaning a length
                     // difference of 0.4, adds 0.44.

@@ -10,8 +10,8 @@ namespace Core
         private readonly IControlNode source;
         private readonly IControlNode target;
 
-        private Vector3 m_NodeVelocity;
-        private readonly IList<JointLink> m_Branches = new List<JointLink>();
+        private Vector3 m_Offset;
+        private readonly IList<JointLink> m_Segments = new List<JointLink>();
 
         internal JointChain(IControlNode a
             , IControlNode b)
@@ -36,7 +36,7 @@ namespace Core
             return target;
         }
 
-        internal bool IsSecondChainTerminal()
+        internal bool IsPositionScored()
         {
             // Returns IsActive of the second node; the error calculator uses it to decide whether
             // to add the position term.
@@ -45,17 +45,17 @@ namespace Core
 
         internal IList<JointLink> GetSegments()
         {
-            return m_Branches;
+            return m_Segments;
         }
 
         internal Vector3 GetOffset()
         {
-            return m_NodeVelocity;
+            return m_Offset;
         }
 
         internal void SetOffset(Vector3 f)
         {
-            m_NodeVelocity = f;
+            m_Offset = f;
         }
     }
 }

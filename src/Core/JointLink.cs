@@ -6,19 +6,19 @@ namespace Core
     {
         private readonly PairLink source;
         private readonly PairLink target;
-        private readonly JointChain m_Path;
+        private readonly JointChain m_Chain;
 
-        private readonly IList<BoneConstraint> m_Sections =
+        private readonly IList<BoneConstraint> m_Links =
             new List<BoneConstraint>();
 
-        private float m_Weight;
+        private float m_Score;
         internal JointLink(PairLink a, PairLink b)
         {
             source = a;
             target = b;
             // The child chain must be built before the loop. Its constructor throws when the two
             // child counts differ, so the paired enumeration below never drops unmatched children.
-            m_Path = new JointChain(a.GetSecond(), b.GetSecond());
+            m_Chain = new JointChain(a.GetSecond(), b.GetSecond());
             var enumerator = a.GetSecond().Children().GetEnumerator();
             var otherEnumerator = b.GetSecond().Children().GetEnumerator();
             while (enumerator.MoveNext() && otherEnumerator.MoveNext())
@@ -41,25 +41,25 @@ namespace Core
 
         internal IList<BoneConstraint> GetLinks()
         {
-            return m_Sections;
+            return m_Links;
         }
 
         internal JointChain GetChain()
         {
-            return m_Path;
+            return m_Chain;
         }
 
         internal float GetScore()
         {
-            return m_Weight;
+            return m_Score;
         }
 
         internal void SetScore(float f)
         {
-            m_Weight = f;
+            m_Score = f;
         }
 
-        internal bool IsSecondJointLeaf()
+        internal bool IsLengthScored()
         {
             // Returns IsEnabled of the second joint; the error calculator uses it to decide
             // whether to add the length term.

@@ -101,8 +101,8 @@ namespace Core
                 // Sensors are only added for features present on the model at construction time.
                 // Every agent body must therefore expose the same entries, or the captured indices
                 // will point at the wrong entry or fall out of range.
-                if (part.IsSecondJointLeaf()) { AddSensor(body => body.GetEntries()[partIndex].GetScore()); }
-                if (part.GetChain().IsSecondChainTerminal())
+                if (part.IsLengthScored()) { AddSensor(body => body.GetEntries()[partIndex].GetScore()); }
+                if (part.GetChain().IsPositionScored())
                 {
                     AddSensor(body => body.GetEntries()[partIndex].GetChain().GetOffset().x);
                     AddSensor(body => body.GetEntries()[partIndex].GetChain().GetOffset().y);
@@ -112,7 +112,7 @@ namespace Core
                 for (var muscleIndex = 0; muscleIndex < part.GetLinks().Count; muscleIndex++)
                 {
                     var currentMuscle = muscleIndex;
-                    if (part.GetLinks()[currentMuscle].IsAligned()) { AddSensor(body => body.GetEntries()[partIndex].GetLinks()[currentMuscle].GetStrength()); }
+                    if (part.GetLinks()[currentMuscle].IsAngleScored()) { AddSensor(body => body.GetEntries()[partIndex].GetLinks()[currentMuscle].GetStrength()); }
                 }
             }
 

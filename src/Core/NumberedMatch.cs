@@ -17,16 +17,16 @@ namespace Core
             return _match;
         }
 
-        private void SetMatch(System.Text.RegularExpressions.Match aa) {
-            _match = aa;
+        private void SetMatch(System.Text.RegularExpressions.Match value) {
+            _match = value;
         }
 
         public string GetName() {
             return _name;
         }
 
-        protected void SetName(string aa) {
-            _name = aa;
+        protected void SetName(string value) {
+            _name = value;
         }
 
 
@@ -35,28 +35,28 @@ namespace Core
             return _isValid;
         }
 
-        private void SetValid(bool aa) {
-            _isValid = aa;
+        private void SetValid(bool value) {
+            _isValid = value;
         }
 
-        private System.Nullable<int> _iter;
+        private System.Nullable<int> _valueStart;
 
         internal System.Nullable<int> GetValueStart() {
-            return _iter;
+            return _valueStart;
         }
 
-        private void SetValueStart(System.Nullable<int> aa) {
-            _iter = aa;
+        private void SetValueStart(System.Nullable<int> value) {
+            _valueStart = value;
         }
 
-        private System.Nullable<int> _suffix;
+        private System.Nullable<int> _valueEnd;
 
         internal System.Nullable<int> GetValueEnd() {
-            return _suffix;
+            return _valueEnd;
         }
 
-        private void SetValueEnd(System.Nullable<int> aa) {
-            _suffix = aa;
+        private void SetValueEnd(System.Nullable<int> value) {
+            _valueEnd = value;
         }
 
         internal bool HasSameBounds() {
@@ -92,16 +92,16 @@ namespace Core
             }
 
             // int.Parse throws if the group text is not a whole number in int range.
-            var iter = int.Parse(this.GetMatch().Groups[StringResources.GetString57()].Value);
+            var number = int.Parse(this.GetMatch().Groups[StringResources.GetString57()].Value);
             // The parsed number seeds the index only when none was set; a preset index becomes the
             // end bound instead, e.g. parsed 3 with index 7 gives start 3, end 7.
             if (!id.Index().HasValue)
             {
-                id.SetIndex(iter);
+                id.SetIndex(number);
             }
 
             this.SetName(id.Title());
-            this.SetValueStart(iter);
+            this.SetValueStart(number);
             this.SetValueEnd(id.Index().Value);
         }
 
