@@ -8,29 +8,29 @@ namespace Core
 {
     internal static class JsonExtensions
     {
-        internal static UnityEngine.Vector3 ToVector3(this SimpleJSON.JSONNode jSONNode)
+        internal static UnityEngine.Vector3 ToVector3(this SimpleJSON.JSONNode node)
         {
-            return new UnityEngine.Vector3(jSONNode[StringResources.GetString26()].AsFloat, jSONNode[StringResources.GetString27()].AsFloat, jSONNode[StringResources.GetString28()].AsFloat);
+            return new UnityEngine.Vector3(node[StringResources.GetString26()].AsFloat, node[StringResources.GetString27()].AsFloat, node[StringResources.GetString28()].AsFloat);
         }
  
         internal static SimpleJSON.JSONClass ToJsonObject(this UnityEngine.Vector3 vector3)
         {
-            SimpleJSON.JSONClass jSONClass = new SimpleJSON.JSONClass();
-            jSONClass.Add(StringResources.GetString26(), new SimpleJSON.JSONData(vector3.x));
-            jSONClass.Add(StringResources.GetString27(), new SimpleJSON.JSONData(vector3.y));
-            jSONClass.Add(StringResources.GetString28(), new SimpleJSON.JSONData(vector3.z));
-            return jSONClass;
+            SimpleJSON.JSONClass json = new SimpleJSON.JSONClass();
+            json.Add(StringResources.GetString26(), new SimpleJSON.JSONData(vector3.x));
+            json.Add(StringResources.GetString27(), new SimpleJSON.JSONData(vector3.y));
+            json.Add(StringResources.GetString28(), new SimpleJSON.JSONData(vector3.z));
+            return json;
         }
 
         internal static SimpleJSON.JSONArray ToJsonArray(this IList<string> enumerable)
         {
-            SimpleJSON.JSONArray jSONArray = new SimpleJSON.JSONArray();
+            SimpleJSON.JSONArray array = new SimpleJSON.JSONArray();
             foreach (string item in enumerable)
             {
-                jSONArray.Add(new SimpleJSON.JSONData(item));
+                array.Add(new SimpleJSON.JSONData(item));
             }
  
-            return jSONArray;
+            return array;
         }
 
         // merge JSONNode

@@ -61,13 +61,13 @@ namespace Core
             return task.Dispatch();
         }
         
-        private void Remove(TaskEntry managed)
+        private void Remove(TaskEntry entry)
         {
-            if (managed.HasKey())
+            if (entry.HasKey())
             {
                 lock (_lock)
                 {
-                    _tasks.Remove(managed.GetKey());
+                    _tasks.Remove(entry.GetKey());
                 }
             }
         }
@@ -86,19 +86,19 @@ namespace Core
         {
             private readonly KeyedTaskDispatcher _parent;
             private readonly Task _task;
-            private readonly String _id;
-            private readonly Boolean _isManaged;
+            private readonly String _key;
+            private readonly Boolean _hasKey;
             
             internal Task GetTask() {
                 return _task;
             }
         
             internal String GetKey() {
-                return _id;
+                return _key;
             }
         
             internal bool HasKey() {
-                return _isManaged;
+                return _hasKey;
             }
 
             internal TaskEntry(KeyedTaskDispatcher parent, Action action)
@@ -109,8 +109,8 @@ namespace Core
 
             internal TaskEntry(KeyedTaskDispatcher parent, Action action, string id) : this(parent, action)
             {
-                this._id = id;
-                this._isManaged = true;
+                this._key = id;
+                this._hasKey = true;
             }
 
             internal Task Dispatch()

@@ -279,10 +279,10 @@ internal class PersonPlugin : PluginBase {
             LoadDefaultPreset();
         }
         else {
-            string vam = StringResources.GetString122() + sceneGuid + StringResources.GetString93();
-            if (FileManagerSecure.FileExists(vam, false)) {
-                SuperController.LogMessage(StringResources.GetString123() + vam);
-                JSONClass json = SuperController.singleton.LoadJSON(vam).AsObject;
+            string path = StringResources.GetString122() + sceneGuid + StringResources.GetString93();
+            if (FileManagerSecure.FileExists(path, false)) {
+                SuperController.LogMessage(StringResources.GetString123() + path);
+                JSONClass json = SuperController.singleton.LoadJSON(path).AsObject;
                 bodyNet.RestoreFromJSON(json);
             }
             else {
@@ -536,10 +536,10 @@ internal class PersonPlugin : PluginBase {
     }
 
     private void LoadDefaultPreset() {
-        string vam = StringResources.GetString118();
-        if (FileManagerSecure.FileExists(vam, false)) {
-            SuperController.LogMessage(StringResources.GetString119() + vam);
-            JSONClass json = SuperController.singleton.LoadJSON(vam).AsObject;
+        string path = StringResources.GetString118();
+        if (FileManagerSecure.FileExists(path, false)) {
+            SuperController.LogMessage(StringResources.GetString119() + path);
+            JSONClass json = SuperController.singleton.LoadJSON(path).AsObject;
             bodyNet.RestoreFromJSON(json);
         }
     }
