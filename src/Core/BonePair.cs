@@ -28,7 +28,7 @@ namespace Core
         {
             // Unsigned angle between the two bone directions, from 0 to 180 degrees. It is 0 if
             // either bone has zero length.
-            return Vector3.Angle(GetFirstJoint().GetSecond().Scale() - GetFirstJoint().GetFirst().Scale(), GetSecondJoint().GetSecond().Scale() - GetSecondJoint().GetFirst().Scale());
+            return Vector3.Angle(GetFirstJoint().GetSecond().MorphedPosition() - GetFirstJoint().GetFirst().MorphedPosition(), GetSecondJoint().GetSecond().MorphedPosition() - GetSecondJoint().GetFirst().MorphedPosition());
         }
     }
 }

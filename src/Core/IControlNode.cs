@@ -4,7 +4,7 @@ internal interface IControlNode {
     string Uid();
     System.Collections.Generic.IList<PairLink> Children();
     UnityEngine.Vector3 Position();
-    UnityEngine.Vector3 Scale();
+    UnityEngine.Vector3 MorphedPosition();
     bool IsActive();
     void SetActive(bool value);
     bool IsLocked();

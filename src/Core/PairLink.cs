@@ -13,9 +13,9 @@ namespace Core {
         internal IControlNode GetSecond() => second;
 
         /// <summary>
-        /// Straight-line distance between the two nodes' current scale vectors.
+        /// Straight-line distance between the two nodes' morphed positions.
         /// </summary>
-        internal float GetDistance() => (GetFirst().Scale() - GetSecond().Scale()).magnitude;
+        internal float GetDistance() => (GetFirst().MorphedPosition() - GetSecond().MorphedPosition()).magnitude;
 
         internal bool IsEnabled() => enabled;
         internal void SetEnabled(bool value) => enabled = value;

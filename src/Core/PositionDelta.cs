@@ -9,7 +9,7 @@ namespace Core
         {
             // Sign is current minus next, scaled by 4. A 0.1 unit shift gives a magnitude of 0.4
             // before it is scored.
-            return (currentOffset.Scale() - nextOffset.Scale()) * 4f;
+            return (currentOffset.MorphedPosition() - nextOffset.MorphedPosition()) * 4f;
         }
     }
 }

@@ -49,19 +49,19 @@ namespace Core
             if (drawGoalpost && node.GetSecondBody() is AtomPoseController)
             {
                 var goalpost = node.GetSecondBody() as AtomPoseController;
-                drawer.PushLine(localRotationPoint * goalpost.Owner().Scale() + centerPoint
+                drawer.PushLine(localRotationPoint * goalpost.Owner().MorphedPosition() + centerPoint
                     , localRotationPoint * goalpost.Owner().Anchor() + centerPoint
                     , Color.magenta);
                 drawer.PushPoint(localRotationPoint * goalpost.Owner().Anchor() + centerPoint, Color.magenta, 0.0025f);
-                drawer.PushLine(localRotationPoint * goalpost.Owner().Scale() + centerPoint
+                drawer.PushLine(localRotationPoint * goalpost.Owner().MorphedPosition() + centerPoint
                     , localRotationPoint * goalpost.Owner().Pivot() + centerPoint
                     , Color.magenta);
                 drawer.PushPoint(localRotationPoint * goalpost.Owner().Pivot() + centerPoint,
                     Color.magenta, 0.0025f);
             }
 
-            drawer.PushLine(localRotationPoint * node.GetLink().GetFirstChain().Scale() + centerPoint
-                , localRotationPoint * node.GetLink().GetSecondChain().Scale() + centerPoint
+            drawer.PushLine(localRotationPoint * node.GetLink().GetFirstChain().MorphedPosition() + centerPoint
+                , localRotationPoint * node.GetLink().GetSecondChain().MorphedPosition() + centerPoint
                 , nodeColor);
 
             foreach (var branch in node.GetEntries())
@@ -70,19 +70,19 @@ namespace Core
                 // Scores are scaled by 100, so |score| >= 0.01 is fully red.
                 var endColor = combinedColor(Mathf.Abs(branch.GetScore()) * 100f);
                 if (drawWeights)
-                    drawer.PushLine(localRotationPoint * branch.GetFirstJoint().GetFirst().Scale() + centerPoint
-                        , localRotationPoint * branch.GetFirstJoint().GetSecond().Scale() + centerPoint
+                    drawer.PushLine(localRotationPoint * branch.GetFirstJoint().GetFirst().MorphedPosition() + centerPoint
+                        , localRotationPoint * branch.GetFirstJoint().GetSecond().MorphedPosition() + centerPoint
                         , Color.white);
-                drawer.PushLine(localRotationPoint * branch.GetSecondJoint().GetFirst().Scale() + centerPoint
-                    , localRotationPoint * branch.GetSecondJoint().GetSecond().Scale() + centerPoint
+                drawer.PushLine(localRotationPoint * branch.GetSecondJoint().GetFirst().MorphedPosition() + centerPoint
+                    , localRotationPoint * branch.GetSecondJoint().GetSecond().MorphedPosition() + centerPoint
                     , endColor);
-                drawer.PushLine(localRotationPoint * branch.GetChain().GetFirstChain().Scale() + centerPoint
-                    , localRotationPoint * branch.GetChain().GetSecondChain().Scale() + centerPoint
+                drawer.PushLine(localRotationPoint * branch.GetChain().GetFirstChain().MorphedPosition() + centerPoint
+                    , localRotationPoint * branch.GetChain().GetSecondChain().MorphedPosition() + centerPoint
                     , startColor);
-                drawer.PushPoint(localRotationPoint * branch.GetChain().GetSecondChain().Scale() + centerPoint, startColor, 0.005f);
+                drawer.PushPoint(localRotationPoint * branch.GetChain().GetSecondChain().MorphedPosition() + centerPoint, startColor, 0.005f);
             }
 
-            drawer.PushPoint(localRotationPoint * node.GetLink().GetSecondChain().Scale() + centerPoint, nodeColor, 0.005f);
+            drawer.PushPoint(localRotationPoint * node.GetLink().GetSecondChain().MorphedPosition() + centerPoint, nodeColor, 0.005f);
         }
 
         internal void DrawChainAt(PairWalker node

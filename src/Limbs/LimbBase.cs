@@ -76,7 +76,7 @@ namespace Limbs {
         /// midpoint; divides by zero when pivot and anchor share a height.
         /// </summary>
         public float Height() {
-            var middle = Vector3.Lerp(Top().Scale(), Bottom().Scale(), .5f);
+            var middle = Vector3.Lerp(Top().MorphedPosition(), Bottom().MorphedPosition(), .5f);
             var anchorOffset = Vector3.Dot(Owner().Anchor() - middle, Vector3.up);
             var pivotOffset = Vector3.Dot(Owner().Pivot() - middle, Vector3.up);
             return pivotOffset / (pivotOffset - anchorOffset);
@@ -89,7 +89,7 @@ namespace Limbs {
 
         /// <summary>
         /// Resets the owner before the far end of each link so linked nodes use the owner's updated
-        /// scale.
+        /// morphed position.
         /// </summary>
         public void Refresh() {
             Owner().Reset();

@@ -7,7 +7,7 @@ namespace Limbs {
     internal abstract class LimbLink : IControlNode {
         private readonly ISceneObject parent;
         private readonly IList<PairLink> children = new List<PairLink>();
-        private Vector3 scale;
+        private Vector3 morphedPosition;
 
         private bool active = true, locked;
         private readonly string uid;
@@ -29,11 +29,11 @@ namespace Limbs {
         }
 
         /// <summary>
-        /// New scale is the base position plus the offset of every visible control found under this
-        /// uid; with no visible controls it equals the position.
+        /// The morphed position is the base position plus the offset of every visible control found
+        /// under this uid; with no visible controls it equals the position.
         /// </summary>
         public void Reset() =>
-            SetScale(Parent().FindControls(Uid()).Where(e => e.IsVisible()).Aggregate(Position(), (sum, e) => sum + e.GetPosition(Uid())));
+            SetMorphedPosition(Parent().FindControls(Uid()).Where(e => e.IsVisible()).Aggregate(Position(), (sum, e) => sum + e.GetPosition(Uid())));
 
         public abstract Vector3 Position();
 
@@ -41,9 +41,9 @@ namespace Limbs {
 
         public IList<PairLink> Children() => children;
 
-        public Vector3 Scale() => scale;
+        public Vector3 MorphedPosition() => morphedPosition;
 
-        private void SetScale(Vector3 value) => scale = value;
+        private void SetMorphedPosition(Vector3 value) => morphedPosition = value;
 
         public bool IsActive() => active;
         public void SetActive(bool value) => active = value;

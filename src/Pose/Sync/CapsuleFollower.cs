@@ -8,7 +8,7 @@ namespace Pose.Sync
 {
     /// <summary>
     /// Derives Pivot and Anchor from named capsule colliders and gives them in the bone's local
-    /// frame, shifted by Scale.
+    /// frame, shifted by MorphedPosition.
     /// </summary>
     internal class CapsuleFollower : BonePosition, IExtendedControlNode, IControlNode
     {
@@ -59,13 +59,13 @@ namespace Pose.Sync
         public Vector3 Pivot()
         {
             // The inverse rotation turns the world offset from the bone into bone-local space
-            // before Scale is added.
-            return Quaternion.Inverse(this.GetBoneRotation()) * (this.GetPivotPoint() - this.GetBonePosition()) + this.Scale();
+            // before MorphedPosition is added.
+            return Quaternion.Inverse(this.GetBoneRotation()) * (this.GetPivotPoint() - this.GetBonePosition()) + this.MorphedPosition();
         }
 
         public Vector3 Anchor()
         {
-            return Quaternion.Inverse(this.GetBoneRotation()) * (this.GetAnchorPoint() - this.GetBonePosition()) + this.Scale();
+            return Quaternion.Inverse(this.GetBoneRotation()) * (this.GetAnchorPoint() - this.GetBonePosition()) + this.MorphedPosition();
         }
 
         internal CapsuleFollower(AtomPoseController controller, string name) : base(controller, name)
