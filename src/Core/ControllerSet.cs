@@ -2,38 +2,38 @@ namespace Core
 {
     internal class ControllerSet : System.IDisposable
     {
-        private readonly ButtonBinder _optionHandler;
-        private readonly SpacerBinder _debugHandler;
-        private readonly PopupBinder _colliderHandler;
-        private readonly SliderBinder _autoHandler;
-        private readonly ToggleBinder _jointHandler;
+        private readonly ButtonBinder _buttons;
+        private readonly SpacerBinder _spacers;
+        private readonly PopupBinder _popups;
+        private readonly SliderBinder _sliders;
+        private readonly ToggleBinder _toggles;
 
-        internal ButtonBinder PrimaryController() {
-            return _optionHandler;
+        internal ButtonBinder Buttons() {
+            return _buttons;
         }
         
-        internal SpacerBinder SecondaryController() {
-            return _debugHandler;
+        internal SpacerBinder Spacers() {
+            return _spacers;
         }
         
-        internal PopupBinder TertiaryController() {
-            return _colliderHandler;
+        internal PopupBinder Popups() {
+            return _popups;
         }
         
-        internal SliderBinder QuaternaryController() {
-            return _autoHandler;
+        internal SliderBinder Sliders() {
+            return _sliders;
         }
         
-        internal ToggleBinder QuinaryController() {
-            return _jointHandler;
+        internal ToggleBinder Toggles() {
+            return _toggles;
         }
         internal ControllerSet(MVRScript info)
         {
-            _optionHandler = new ButtonBinder(info);
-            _debugHandler = new SpacerBinder(info);
-            _colliderHandler = new PopupBinder(info);
-            _autoHandler = new SliderBinder(info);
-            _jointHandler = new ToggleBinder(info);
+            _buttons = new ButtonBinder(info);
+            _spacers = new SpacerBinder(info);
+            _popups = new PopupBinder(info);
+            _sliders = new SliderBinder(info);
+            _toggles = new ToggleBinder(info);
         }
  
         /// <summary>
@@ -42,11 +42,11 @@ namespace Core
         /// </summary>
         internal void ReleaseAll()
         {
-            PrimaryController().RemoveAll();
-            SecondaryController().RemoveAll();
-            TertiaryController().RemoveAll();
-            QuaternaryController().RemoveAll();
-            QuinaryController().RemoveAll();
+            Buttons().RemoveAll();
+            Spacers().RemoveAll();
+            Popups().RemoveAll();
+            Sliders().RemoveAll();
+            Toggles().RemoveAll();
         }
  
         public void Dispose()
