@@ -37,7 +37,7 @@ namespace Core
 
         internal void DrawChain(PairWalker node
             , Vector3 centerPoint
-            , Vector3 startPoint
+            , Vector3 forward
             , bool drawWeights
             , bool drawGoalpost)
         {
@@ -45,23 +45,23 @@ namespace Core
             var nodeColor = combinedColor(node.GetLink().GetOffset().magnitude * 15f);
             // Turns the pose so its forward axis follows the given direction. Every point is
             // rotated first and only then moved to the center point.
-            var localRotationPoint = Quaternion.FromToRotation(Vector3.forward, startPoint);
+            var rotation = Quaternion.FromToRotation(Vector3.forward, forward);
             if (drawGoalpost && node.GetSecondBody() is AtomPoseController)
             {
                 var goalpost = node.GetSecondBody() as AtomPoseController;
-                drawer.PushLine(localRotationPoint * goalpost.Owner().MorphedPosition() + centerPoint
-                    , localRotationPoint * goalpost.Owner().Anchor() + centerPoint
+                drawer.PushLine(rotation * goalpost.Owner().MorphedPosition() + centerPoint
+                    , rotation * goalpost.Owner().Anchor() + centerPoint
                     , Color.magenta);
-                drawer.PushPoint(localRotationPoint * goalpost.Owner().Anchor() + centerPoint, Color.magenta, 0.0025f);
-                drawer.PushLine(localRotationPoint * goalpost.Owner().MorphedPosition() + centerPoint
-                    , localRotationPoint * goalpost.Owner().Pivot() + centerPoint
+                drawer.PushPoint(rotation * goalpost.Owner().Anchor() + centerPoint, Color.magenta, 0.0025f);
+                drawer.PushLine(rotation * goalpost.Owner().MorphedPosition() + centerPoint
+                    , rotation * goalpost.Owner().Pivot() + centerPoint
                     , Color.magenta);
-                drawer.PushPoint(localRotationPoint * goalpost.Owner().Pivot() + centerPoint,
+                drawer.PushPoint(rotation * goalpost.Owner().Pivot() + centerPoint,
                     Color.magenta, 0.0025f);
             }
 
-            drawer.PushLine(localRotationPoint * node.GetLink().GetFirstChain().MorphedPosition() + centerPoint
-                , localRotationPoint * node.GetLink().GetSecondChain().MorphedPosition() + centerPoint
+            drawer.PushLine(rotation * node.GetLink().GetFirstChain().MorphedPosition() + centerPoint
+                , rotation * node.GetLink().GetSecondChain().MorphedPosition() + centerPoint
                 , nodeColor);
 
             foreach (var branch in node.GetEntries())
@@ -70,30 +70,30 @@ namespace Core
                 // Scores are scaled by 100, so |score| >= 0.01 is fully red.
                 var endColor = combinedColor(Mathf.Abs(branch.GetScore()) * 100f);
                 if (drawWeights)
-                    drawer.PushLine(localRotationPoint * branch.GetFirstJoint().GetFirst().MorphedPosition() + centerPoint
-                        , localRotationPoint * branch.GetFirstJoint().GetSecond().MorphedPosition() + centerPoint
+                    drawer.PushLine(rotation * branch.GetFirstJoint().GetFirst().MorphedPosition() + centerPoint
+                        , rotation * branch.GetFirstJoint().GetSecond().MorphedPosition() + centerPoint
                         , Color.white);
-                drawer.PushLine(localRotationPoint * branch.GetSecondJoint().GetFirst().MorphedPosition() + centerPoint
-                    , localRotationPoint * branch.GetSecondJoint().GetSecond().MorphedPosition() + centerPoint
+                drawer.PushLine(rotation * branch.GetSecondJoint().GetFirst().MorphedPosition() + centerPoint
+                    , rotation * branch.GetSecondJoint().GetSecond().MorphedPosition() + centerPoint
                     , endColor);
-                drawer.PushLine(localRotationPoint * branch.GetChain().GetFirstChain().MorphedPosition() + centerPoint
-                    , localRotationPoint * branch.GetChain().GetSecondChain().MorphedPosition() + centerPoint
+                drawer.PushLine(rotation * branch.GetChain().GetFirstChain().MorphedPosition() + centerPoint
+                    , rotation * branch.GetChain().GetSecondChain().MorphedPosition() + centerPoint
                     , startColor);
-                drawer.PushPoint(localRotationPoint * branch.GetChain().GetSecondChain().MorphedPosition() + centerPoint, startColor, 0.005f);
+                drawer.PushPoint(rotation * branch.GetChain().GetSecondChain().MorphedPosition() + centerPoint, startColor, 0.005f);
             }
 
-            drawer.PushPoint(localRotationPoint * node.GetLink().GetSecondChain().MorphedPosition() + centerPoint, nodeColor, 0.005f);
+            drawer.PushPoint(rotation * node.GetLink().GetSecondChain().MorphedPosition() + centerPoint, nodeColor, 0.005f);
         }
 
         internal void DrawChainAt(PairWalker node
-            , Transform script
+            , Transform transform
             , bool drawWeights
             , bool drawGoalpost)
         {
             DrawChain(
                 node
-                , script.position
-                , script.forward
+                , transform.position
+                , transform.forward
                 , drawWeights
                 , drawGoalpost);
         }
