@@ -11,7 +11,7 @@ namespace Core
         private readonly IDictionary<string, T0> _items;
             
         private readonly MVRScript _info;
-        protected abstract bool CanRemove(string p0, T0 p1);
+        protected abstract bool CanRemove(string key, T0 control);
         
         protected MVRScript GetHost() {
             return _info;
